@@ -1,0 +1,97 @@
+using System;
+
+namespace BelmeVo
+{
+    public class Linear
+    {
+        /// <summary>
+        /// Decodes a 16-bit value as a signed 5-bit exponent in the top bits and a signed 11-bit
+        /// mantissa in the rest. For example, 0xF810 gives exp -1 and mant 16, which decodes to
+        /// 8.0. The result is rounded to one decimal place.
+        /// </summary>
+        public static double ToFloat(UInt16 input_val)
+        {
+            int exp = input_val >> 11;
+            int mant = input_val & 0x7ff;
+
+            if (exp > 0xF)
+            {
+                exp = -(0x20 - exp);
+            }
+
+            if (mant > 0x3FF)
+            {
+                mant = -(0x800 - mant);
+            }
+
+            // Odd mantissas are bumped up by one before scaling.
+            if ((mant & 1) == 1)
+            {
+                mant += 1;
+            }
+
+            double result = mant * Math.Pow(2, exp);
+            // Rounding uses (int)(x+0.5), which rounds toward zero after the offset, so negative
+            // values round differently from positive ones.
+            result = (int)(result * 10 + 0.5) / (double)10;
+
+            return result;
+        }
+
+        public static double ToFloat(byte[] data, int start_index = 0)
+        {
+            // Only exactly two bytes are accepted, so any non-zero start_index goes out of range.
+            if (data == null || data.Length != 2)
+            {
+                return 0.0;
+            }
+
+            return ToFloat(BitConverter.ToUInt16(data, start_index));
+        }
+
+        /// <summary>
+        /// The mantissa is value times 2^exponent, clamped to ±0x3FF and masked to 11 bits. The
+        /// stored exponent is the negated shift in 5-bit two's complement, packed into the top bits
+        /// of the high byte.
+        /// </summary>
+        public static byte[] FromFloat(double value, int exponent)
+        {
+            byte[] b = new byte[2];
+            int input_val;
+
+            if (value >= 0)
+            {
+                input_val = (int)Math.Round(value * Math.Pow(2, exponent));
+                if (input_val > 0x3FF)
+                {
+                    input_val = 0x3FF;
+                }
+            }
+            else
+            {
+                input_val = (int)Math.Round(value * Math.Pow(2, exponent));
+                if (input_val < -(0x3FF))
+                {
+                    input_val = -(0x3FF);
+                }
+                input_val &= 0x7FF;
+            }
+
+            b[0] = (byte)(input_val & 0xFF);
+
+            if (exponent > 0)
+            {
+                exponent = 0x100 - exponent;
+            }
+            else
+            {
+                exponent = -exponent;
+            }
+
+            exponent = (byte)((exponent << 3) & 0xFF);
+            b[1] = (byte)(((input_val >> 8) & 0xFF) | exponent);
+
+            return b;
+        }
+    }
+}
