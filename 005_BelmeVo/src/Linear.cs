@@ -31,9 +31,8 @@ namespace BelmeVo
             }
 
             double result = mant * Math.Pow(2, exp);
-            // Rounding uses (int)(x+0.5), which rounds toward zero after the offset, so negative
-            // values round differently from positive ones.
-            result = (int)(result * 10 + 0.5) / (double)10;
+            // Halves round away from zero, the same way for negative and positive values.
+            result = Math.Round(result, 1, MidpointRounding.AwayFromZero);
 
             return result;
         }
