@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 
-using BelmeVo.Common;
 
 
 namespace BelmeVo.PlugIns

@@ -63,7 +63,7 @@ namespace BelmeVo.PlugIns
 			double max_rpm2 = BitConverter.ToUInt16(returns[3].Data, 0);
 			double target_rpm2 = max_rpm2;
 
-			FanMode mode = FanMode.Unknown;
+			FanMode mode = FanMode.Default;
 			bool modeSet = false;
 
 			// AIO workaround
@@ -96,13 +96,13 @@ namespace BelmeVo.PlugIns
 				switch (type & 0x0E) {
 					case 0x02:
 						if (pwm == 0xFF)
-							mode = FanMode.Windows;
+							mode = FanMode.Maximum;
 						else
-							mode = FanMode.Automatic;
+							mode = FanMode.Pwm;
 						break;
 					case 0x04:
 						target_rpm2 = BitConverter.ToUInt16(returns[5].Data, 0);
-						mode = FanMode.Fixed;
+						mode = FanMode.Rpm;
 						break;
 					case 0x08:
 						mode = FanMode.Quiet;
@@ -117,7 +117,7 @@ namespace BelmeVo.PlugIns
 						mode = FanMode.Custom;
 						break;
 					default:
-						mode = FanMode.Unknown;
+						mode = FanMode.Default;
 						break;
 				}
 			}
@@ -138,7 +138,7 @@ namespace BelmeVo.PlugIns
 							name += (4 - tempChannel).ToString();
 						}
 					}
-					Device dev = node.CreateDevice(name, tempChannel, DeviceType.Temperature, new ParameterList { {"Channel", tempChannel} });
+					Device dev = node.CreateDevice(name, tempChannel, DeviceType.Temp, new ParameterList { {"Channel", tempChannel} });
 					if (dev != null) { 
 						dev.AddCallback(
 							root, updateTempDevice
@@ -217,21 +217,21 @@ namespace BelmeVo.PlugIns
 
 			if (!modeSet) {
 				switch (device.Mode) {
-					case FanMode.Windows:
-					case FanMode.Automatic:
-						if (device.Mode == FanMode.Windows)
+					case FanMode.Maximum:
+					case FanMode.Pwm:
+						if (device.Mode == FanMode.Maximum)
 							pwm = 0xFF;
 						type |= 2;
 						commands.Add(new Command(channel, 0x13, pwm));
 						break;
-					case FanMode.Fixed:
+					case FanMode.Rpm:
 						type |= 4;
 						// TargetRpm is written elsewhere as a double, so this unboxing cast to
 						// short requires a boxed short in the parameter.
 						short fan_rpm = (short) device.Parameter["TargetRpm"];
 						commands.Add(new Command(channel, 0x14, fan_rpm));
 						break;
-					case FanMode.Unknown:
+					case FanMode.Default:
 						type |= 6;
 						break;
 					case FanMode.Quiet:
@@ -642,13 +642,13 @@ namespace BelmeVo.PlugIns
 				}
 				else {
 					device.Value = 0;
-					device.Error = ErrorCode.Sensor;
+					device.Error = ErrorCode.DeviceNotPresent;
 					return true;
 				}
 			}
 
 			bool hasUpdated = (device.Value != temp);
-			device.Error = ErrorCode.Success;
+			device.Error = ErrorCode.None;
 			device.Value = temp;
 			return hasUpdated;
 		}
@@ -663,11 +663,11 @@ namespace BelmeVo.PlugIns
 			Returns returns;
 			bool hasUpdated = false;
 
-			if (node.Error == ErrorCode.Firmware)
+			if (node.Error == ErrorCode.UpdatePending)
 				return false;
 
 			if (node.IsNew) {
-				node.Error = ErrorCode.Success;
+				node.Error = ErrorCode.None;
 				hasUpdated = true;
 				// Firmware 1.0.0 gets host-side gradient interpolation and no external temperature
 				// feed for its LEDs.
@@ -718,7 +718,7 @@ namespace BelmeVo.PlugIns
 				if (chs_temp > 1) {
 					temp += " " + id.ToString();
 				}
-				Device temp_dev = node.CreateDevice(temp, k, DeviceType.Temperature, new ParameterList { { "Channel", k } });
+				Device temp_dev = node.CreateDevice(temp, k, DeviceType.Temp, new ParameterList { { "Channel", k } });
 				if (temp_dev != null && temp_dev.IsNew) {
 					temp_dev.AddCallback(
 						root, updateTempDevice

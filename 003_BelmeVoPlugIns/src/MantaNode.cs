@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Telerik.WinControls.UI;
 
 namespace BelmeVo.PlugIns {
     /// <summary>
@@ -47,7 +46,7 @@ namespace BelmeVo.PlugIns {
             if(device.IsNew
                 && (config&0x80) != 0x80) {
                 // Device doesn't exist, but was never saved to the db
-                BackendPlugIn.Device.Remove(device);
+                Device.Remove(device);
                 return;
             }
 
@@ -56,32 +55,32 @@ namespace BelmeVo.PlugIns {
 
             // The pump is always reported as detected, at full duty and in pump mode, whatever the
             // config byte says.
-            if(device.Type == BackendPlugIn.DeviceType.Pump) {
+            if(device.Type == DeviceType.Pump) {
                 device.Set(DeviceParam.TargetPwm, 255);
                 device.Set(DeviceParam.Detected, true);
-                device.Set(DeviceParam.Mode, (int)FanMode.Pump);
+                device.Set(DeviceParam.Mode, (int)FanMode.Maximum);
             } else {
                 int target = rets[0].Data[2];
-                FanMode mode = FanMode.Fixed;
+                FanMode mode = FanMode.Pwm;
 
                 // These mode codes are the same ones updateFan writes back, so the two switches
                 // must stay in step.
                 switch (config&0b1110) {
                     case 0b0100:
-                        mode = FanMode.FixedRpm;
+                        mode = FanMode.Rpm;
                         break;
 
                     case 0b1000:
                         mode = FanMode.Quiet; // Quiet
                         break;
                     case 0b1010:
-                        mode = FanMode.Standard; // Standard
+                        mode = FanMode.Balanced; // Standard
                         break;
                     case 0b1100:
-                        mode = FanMode.Hot; // Hot
+                        mode = FanMode.Performance; // Hot
                         break;
                     case 0b1110:
-                        mode = FanMode.Manual; // Manual curve
+                        mode = FanMode.Custom; // Manual curve
                         break;
 
                     case 0b0010:
@@ -90,7 +89,7 @@ namespace BelmeVo.PlugIns {
                         // Code 0b0010 is fixed duty, and a duty of 255 is shown as pump mode. For
                         // example, target 255 is read as Pump, while target 128 is Fixed at about
                         // 50%.
-                        mode = (target == 255 ? FanMode.Pump : FanMode.Fixed);
+                        mode = (target == 255 ? FanMode.Maximum : FanMode.Pwm);
                         break;
                 }
 
@@ -146,9 +145,9 @@ namespace BelmeVo.PlugIns {
 
                 var fanMode = (FanMode)device.Get<int>(DeviceParam.Mode);
                 switch (fanMode) {
-                    case FanMode.Pump:
-                    case FanMode.Fixed: // Fixed
-                        if (fanMode == FanMode.Pump)
+                    case FanMode.Maximum:
+                    case FanMode.Pwm: // Fixed
+                        if (fanMode == FanMode.Maximum)
                             mode = 0xff;
                         tempChannel |= 0b0010;
                         // Fixed duty goes to the register after the config byte. Its second byte
@@ -156,7 +155,7 @@ namespace BelmeVo.PlugIns {
                         fixedRpmValue = new Command(this.channel, 33 + fanChannel * 16, new byte[] { (byte)mode, 0 });
                         break;
 
-                    case FanMode.FixedRpm:
+                    case FanMode.Rpm:
                         var fixedRpm = BitConverter.GetBytes(device.Get<short>(DeviceParam.TargetRpm));
                         // The fixed speed is sent as a 16-bit little-endian value, two registers
                         // after the config byte.
@@ -168,15 +167,15 @@ namespace BelmeVo.PlugIns {
                         tempChannel |= 0b1000;
                         break;
 
-                    case FanMode.Standard: // Standard
+                    case FanMode.Balanced: // Standard
                         tempChannel |= 0b1010;
                         break;
 
-                    case FanMode.Hot: // Hot
+                    case FanMode.Performance: // Hot
                         tempChannel |= 0b1100;
                         break;
 
-                    case FanMode.Manual: // Manual curve
+                    case FanMode.Custom: // Manual curve
                         tempChannel |= 0b1110;
                         break;
 
@@ -190,7 +189,7 @@ namespace BelmeVo.PlugIns {
                 if (fixedRpmValue != null)
                     batchCommands.Add(fixedRpmValue.Value);
 
-                if(device.Type != BackendPlugIn.DeviceType.Pump) {
+                if(device.Type != DeviceType.Pump) {
                     bool hasCurveRpm = true;
                     // If no RPM curve is stored yet, the curve is read from the cooler and cached
                     // instead of being written. It is sent on the next update.
@@ -253,7 +252,7 @@ namespace BelmeVo.PlugIns {
             }
         }
 
-        private bool updateFanDevice(BackendPlugIn.Device device, bool frontEndUpdate) {
+        private bool updateFanDevice(Device device, bool frontEndUpdate) {
             if (device == null)
                 return false;
 
@@ -309,7 +308,7 @@ namespace BelmeVo.PlugIns {
             return changed;
         }
 
-        private bool updateTempDevice(BackendPlugIn.Device device, bool frontEndUpdate) {
+        private bool updateTempDevice(Device device, bool frontEndUpdate) {
             if (!device.Parameter.ContainsKey(DeviceParam.Channel))
                 return false;
 
@@ -345,7 +344,7 @@ namespace BelmeVo.PlugIns {
         }
 
         public override bool Update(Device node, bool frontEndUpdate) {
-            if (node.Error == ErrorCode.Disconnected)
+            if (node.Error == ErrorCode.DeviceNotPresent)
                 return false;
 
             bool changed = false;
@@ -413,7 +412,7 @@ namespace BelmeVo.PlugIns {
                 if(this.temp_current[i] < 10)
                     continue;
 
-                var dev = node.CreateDevice(temp + " Temp " + (1 + i), i, BackendPlugIn.DeviceType.Temperature, new ParameterList {
+                var dev = node.CreateDevice(temp + " Temp " + (1 + i), i, DeviceType.Temp, new ParameterList {
                     { DeviceParam.Channel, i},
                 });
                 if (dev != null && dev.IsNew) {
@@ -429,7 +428,7 @@ namespace BelmeVo.PlugIns {
                 if (rpm_current[i] < 250)
                     continue;
 
-                var device = node.CreateDevice(temp + " Fan " + (1 + i), i, BackendPlugIn.DeviceType.Fan, new ParameterList {
+                var device = node.CreateDevice(temp + " Fan " + (1 + i), i, DeviceType.Fan, new ParameterList {
                         { DeviceParam.Channel, i },
                     });
 
@@ -442,8 +441,8 @@ namespace BelmeVo.PlugIns {
                     // on last_tempChannel, as last set by getNewFan, is created or reused and
                     // bound as its controller.
                     if(device.Controller == Guid.Empty)
-                        if (device.Mode != BackendPlugIn.FanMode.FixedRpm && device.Mode != BackendPlugIn.FanMode.Pump && device.Mode != BackendPlugIn.FanMode.Fixed) {
-                            var dev = node.CreateDevice(temp + " Temp " + (1 + this.last_tempChannel), this.last_tempChannel, BackendPlugIn.DeviceType.Temperature, new ParameterList {
+                        if (device.Mode != FanMode.Rpm && device.Mode != FanMode.Maximum && device.Mode != FanMode.Pwm) {
+                            var dev = node.CreateDevice(temp + " Temp " + (1 + this.last_tempChannel), this.last_tempChannel, DeviceType.Temp, new ParameterList {
                                 { DeviceParam.Channel, this.last_tempChannel },
                             });
 
@@ -463,7 +462,7 @@ namespace BelmeVo.PlugIns {
             // A pump device is created only when the node name identifies an H80 or H100. It is
             // always on channel 4.
             if(temp != "Cooling ") { // Only exists on H80i and H100i
-                var pump = node.CreateDevice(temp + " Pump", 0, BackendPlugIn.DeviceType.Pump, new ParameterList {
+                var pump = node.CreateDevice(temp + " Pump", 0, DeviceType.Pump, new ParameterList {
                     { DeviceParam.Channel, 4 },
                 });
 

@@ -114,7 +114,7 @@ namespace BelmeVo.PlugIns
             if (frontEndUpdate)
             {
                 // Only PWM mode sends a duty; every other mode writes control 0 and duty 0.
-                if ((device.Mode) == FanMode.Pwmmode)
+                if ((device.Mode) == FanMode.Pwm)
                 {
                     ctrl = 1;
 
@@ -641,7 +641,7 @@ namespace BelmeVo.PlugIns
             return node.CreateDevice(
                     node.Name + " Temp",
                     0,
-                    DeviceType.Temperature);
+                    DeviceType.Temp);
         }
 
         private Device new_power_device(Device node, int Channel, string originalName, string properName)

@@ -4,7 +4,7 @@ namespace BelmeVo.PlugIns
 	using System.Collections.Generic;
 	using System.Threading;
 
-	using FirmwareRef = Clink.Update.FirmwareVersion;
+	using FirmwareRef = BelmeVo.FirmwareVersion;
 
 	/// <summary>
 	/// A node in recovery state: it waits for the controller to restart, then flashes the newest
@@ -64,10 +64,10 @@ namespace BelmeVo.PlugIns
 			byte model = returns[0].Data[0];
 			List<FirmwareRef> images = Clink.Update.GetUpdateImages(model, 0);
 			// Sorts newest first. An empty list makes images[0] throw.
-			images.Sort((x, y) => (x.Version != y.Version) ? ((x.Version >= y.Version) ? -1 : 1) : 0);
+			images.Sort((x, y) => (x.version != y.version) ? ((x.version >= y.version) ? -1 : 1) : 0);
 
 			FirmwareRef bestImage = images[0];
-			image = new SRecord(bestImage.Name, bestImage.Image);
+			image = new SRecord(bestImage.Name, bestImage.image);
 
 			step = 1;
 			return base.UpdateNode(notifyHalfDone, image);

@@ -60,23 +60,23 @@ namespace BelmeVo.PlugIns
                     hydro.Version = version;
                     hydro.AddCallback(this);
 
-                    Device psu = hydro.CreateNode("RM PSU", 0, DeviceGroup.ParallelInterface);
+                    Device psu = hydro.CreateNode("RM PSU", 0, DeviceGroup.Robbins);
                     psu.Version = version;
-                    psu.Group = DeviceGroup.Psu;
+                    psu.Group = DeviceGroup.PSU;
                     psu.AddCallback(this, nodeUpdate);
 
                     // The current sensor is wired up only if creation succeeded; the fan sensor
                     // below is used without that check.
-                    Device psuCurr = psu.CreateDevice("RM PSU 12V Current", 0, DeviceType.Amps, (ParameterList)null);
+                    Device psuCurr = psu.CreateDevice("RM PSU 12V Current", 0, DeviceType.Power, (ParameterList)null);
                     if (psuCurr != null)
                     {
-                        psuCurr.Group = DeviceGroup.Psu;
+                        psuCurr.Group = DeviceGroup.PSU;
                         psuCurr.AddCallback(this, currentUpdate);
                     }
 
 
                     Device psuFan = psu.CreateDevice("RM PSU Fan", 0, DeviceType.Fan, null);
-                    psuFan.Group = DeviceGroup.Psu;
+                    psuFan.Group = DeviceGroup.PSU;
                     psuFan.AddCallback(this, fanUpdate);
 
 

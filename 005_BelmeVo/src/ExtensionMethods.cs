@@ -37,6 +37,27 @@ namespace BelmeVo
             }
         }
 
+        /// <summary>
+        /// Stores a parameter; the value goes through TextObject's conversions.
+        /// </summary>
+        public static void Set(this Device device, string name, TextObject value)
+        {
+            device.Parameter[name] = value;
+        }
+
+        /// <summary>
+        /// Reads a parameter as T. A missing or empty parameter gives default(T).
+        /// </summary>
+        public static T Get<T>(this Device device, string name)
+        {
+            string text = device.Parameter[name];
+            if (text == "")
+            {
+                return default(T);
+            }
+            return (T)Convert.ChangeType(text, typeof(T));
+        }
+
         public static void AddCallback(this Device device, BackendPlugIn backend)
         {
             if (device.IsNew)
@@ -140,5 +161,21 @@ namespace BelmeVo
             }
         }
 
+    }
+
+    /// <summary>
+    /// Parameter names shared by the fan, pump and temperature devices of the cooling nodes.
+    /// </summary>
+    public static class DeviceParam
+    {
+        public const string Channel = "Channel";
+        public const string Mode = "Mode";
+        public const string TargetPwm = "TargetPwm";
+        public const string TargetRpm = "TargetRpm";
+        public const string MaxRpm = "MaxRpm";
+        public const string CurveRpm = "CurveRpm";
+        public const string CurveTemp = "CurveTemp";
+        public const string Detected = "Detected";
+        public const string PinMode = "PinMode";
     }
 }

@@ -49,6 +49,20 @@ namespace BelmeVo
         }
 
         /// <summary>
+        /// Picks the largest exponent whose mantissa still fits, which keeps the most precision.
+        /// For example, 8.0 gets exponent 7 and mantissa 0x400 does not fit, so 6 and 0x200.
+        /// </summary>
+        public static byte[] FromFloat(double value)
+        {
+            int exponent = 16;
+            while (exponent > -15 && Math.Abs(Math.Round(value * Math.Pow(2, exponent))) > 0x3FF)
+            {
+                exponent--;
+            }
+            return FromFloat(value, exponent);
+        }
+
+        /// <summary>
         /// The mantissa is value times 2^exponent, clamped to ±0x3FF and masked to 11 bits. The
         /// stored exponent is the negated shift in 5-bit two's complement, packed into the top bits
         /// of the high byte.

@@ -33,7 +33,7 @@ namespace BelmeVo.PlugIns
                 if (SensorMap.ContainsKey(sensor))
                 {
                     Device node = SensorMap[sensor];
-                    if (node != null && node.Class == DeviceClass.Sensor)
+                    if (node != null && node.Class == DeviceClass.Device)
                     {
                         switch (sensor.SensorType)
                         {
@@ -86,7 +86,7 @@ namespace BelmeVo.PlugIns
                                 if (((double)node.Value) == 0) node.Value = temp;
                                 else if(change_temp) node.Value = (old_temp + temp) / 2;
 
-                                if (((double)node.Value) == 0) node.Error = ErrorCode.Signal;
+                                if (((double)node.Value) == 0) node.Error = ErrorCode.DeviceNotPresent;
                                 if (change_temp)
                                 {
                                     node.UpToDate = false;
@@ -142,7 +142,7 @@ namespace BelmeVo.PlugIns
         private Device BuildCpuModel(IHardware hw_device, Device node, string prefix)
         {
             var node_name = hw_device.Name;
-            loadDevice = node.CreateDevice(prefix + " Load", 0, DeviceType.Load);
+            loadDevice = node.CreateDevice(prefix + " Load", 0, DeviceType.Percent);
             List<double> loads = new List<double>();
             foreach (ISensor sens in hw_device.Sensors)
             {
@@ -164,7 +164,7 @@ namespace BelmeVo.PlugIns
 
             loadDevice.Value = totalvalue / (loads.Count - 1);
             loadDevice.Parameter["Loads"] = loadsArray;
-            loadDevice.AddCallback(parentClass);
+            loadDevice.AddCallback(parentClass, parentClass.updateOhmDevice);
             return loadDevice;
         }
 
@@ -320,14 +320,14 @@ namespace BelmeVo.PlugIns
 
                 while (name.IndexOf("  ") != -1) name = name.Replace("  ", " ");
                 name = name.Trim();
-                DeviceType dtype = DeviceType.Voltage;
+                DeviceType dtype = DeviceType.Power;
                 if (sensor.SensorType == SensorType.Fan) dtype = DeviceType.Fan;
-                else if (sensor.SensorType == SensorType.Temperature) dtype = DeviceType.Temperature;
+                else if (sensor.SensorType == SensorType.Temperature) dtype = DeviceType.Temp;
                 int node_type = 286331153 * (int)dtype;
                 int nidx = (node_type) ^ sensor.Index ^ node_id;
                 Device nodeItem = node.CreateDevice(name, nidx, dtype);
                 nodeItem.Value = (float)(sensor.Value ?? 0f);
-                if (dtype == DeviceType.Temperature)
+                if (dtype == DeviceType.Temp)
                 {
                     if (isCPU && loadDevice!=null)
                     {
@@ -388,16 +388,16 @@ namespace BelmeVo.PlugIns
                 groupName = groupName.Replace("E5", "E5-");
                 groupName = groupName.Replace("E7", "E7-");
                 groupName = groupName.Replace("Processor", "");
-                groupId = DeviceGroup.Cpu;
+                groupId = DeviceGroup.CPU;
             }
             else if (hardware.HardwareType == HardwareType.GpuNvidia)
             {
                 groupName = groupName.Replace("GPU", "");
-                groupId = DeviceGroup.Gpu;
+                groupId = DeviceGroup.GPU;
             }
             else if (hardware.HardwareType == HardwareType.GpuAti)
             {
-                groupId = DeviceGroup.Gpu;
+                groupId = DeviceGroup.GPU;
                 List<string> gpu_names = new List<string>();
                 for (int i = 0; i < CpuId.pSDK.GetNumberOfDevices(); i++)
                 {
@@ -557,7 +557,7 @@ namespace BelmeVo.PlugIns
             }
             else return;
 
-            int.TryParse(hardware.Identifier.ToString().Split('/')[1], out group);
+            int.TryParse(hardware.Identifier.ToString().Split('/')[2], out group);
             if (group > 0) groupName += " " + (group + 1);
             
             Device node = bridge.CreateNode(groupName, group, groupId);
