@@ -79,7 +79,7 @@ namespace BelmeVo.Tests
             plugIn.HandleFrontendEvents(new BackendPlugIn.EventArgs(plugIn, e.Device, BackendPlugIn.EventArgs.UpdateReason.Updated, "", e.Update));
         }
 
-        private static string Hex(IEnumerable<byte> bytes)
+        internal static string Hex(IEnumerable<byte> bytes)
         {
             return string.Concat(bytes.Select(b => b.ToString("X2")));
         }

@@ -247,7 +247,7 @@ namespace BelmeVo.PlugIns
                 }
             
                 changed |= updateParameter(pcieDevice, "CurrentLimit", limit);
-                changed |= updateParameter(pcieDevice, "OCPEnabled", limitwasfound ? 1 : 0x00);
+                changed |= updateParameter(pcieDevice, "OCPEnabled", limitwasfound);
             }
 
             pcieDevice.HasData = true;
