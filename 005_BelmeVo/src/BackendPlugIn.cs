@@ -146,7 +146,7 @@ namespace BelmeVo
         /// Static in the base class, so one dictionary is shared by every plug-in subclass, keyed
         /// by concrete type.
         /// </summary>
-        protected static Dictionary<Type, BackendPlugIn> KnownInstances = new Dictionary<Type, BackendPlugIn>();
+        protected internal static Dictionary<Type, BackendPlugIn> KnownInstances = new Dictionary<Type, BackendPlugIn>();
         public Action RebootRequired;
         public abstract void HandleFrontendEvents(EventArgs e);
         public abstract bool CheckForNewHardware();
