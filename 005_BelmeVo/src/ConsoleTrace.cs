@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 
 
 namespace BelmeVo
@@ -16,12 +19,43 @@ namespace BelmeVo
 
         static int loggingLevel = 0;
 
+        static ConsoleTraceForm debugForm;
+
+        /// <summary>
+        /// The form is made once, on an STA thread of its own that runs its message loop until
+        /// the form is closed; later calls show it again.
+        /// </summary>
         public static void ShowDebugWindow()
         {
+            ConsoleTraceForm form = debugForm;
+            if (form != null && !form.IsDisposed)
+            {
+                form.Invoke(new Action(form.ShowForm));
+                return;
+            }
+
+            ManualResetEvent shown = new ManualResetEvent(false);
+            Thread thread = new Thread(() =>
+            {
+                debugForm = new ConsoleTraceForm();
+                debugForm.ShowForm();
+                shown.Set();
+                Application.Run();
+            });
+            thread.Name = "Debug Window";
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            shown.WaitOne();
         }
 
         public static void HideDebugWindow()
         {
+            ConsoleTraceForm form = debugForm;
+            if (form != null && !form.IsDisposed)
+            {
+                form.Invoke(new Action(form.HideForm));
+            }
         }
 
 
@@ -160,12 +194,28 @@ namespace BelmeVo
 
         internal class OurConsoleListener : TraceListener
         {
+            /// <summary>
+            /// Trace's TraceError and the like write only their header here; the line itself comes
+            /// to WriteLine.
+            /// </summary>
             public override void Write(string s)
             {
             }
 
+            /// <summary>
+            /// Passes the line to the open debug window, red for errors ("E:"), orange for warnings
+            /// ("W:"), black for the rest.
+            /// </summary>
             public override void WriteLine(string s)
             {
+                ConsoleTraceForm form = debugForm;
+                if (form == null || form.IsDisposed || !form.IsHandleCreated)
+                {
+                    return;
+                }
+
+                Color color = s.StartsWith("E:") ? Color.Red : s.StartsWith("W:") ? Color.DarkOrange : Color.Black;
+                form.BeginInvoke(new Action(() => form.AppendText(s, color)));
             }
         }
     }
