@@ -19,6 +19,7 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Docking;
 using System.ComponentModel;
 
+using BelmeVo;
 using Sierra2.Shared.UI;
 
 
