@@ -1,7 +1,9 @@
 // Stand-in for a C-Link USB bridge and the nodes behind it, which cannot be had here: a Stream
 // that Hid is built on. It reads the packets of the UsbClink stand-in (stubs/UsbClink.c) and
 // keeps one register map per channel, loaded from a text file of lines
-// "<channel> <register in hex> <bytes in hex>" ('#' starts a comment). A read answers the bytes
+// "<channel> <register in hex> <bytes in hex>" ('#' starts a comment), and a line "pid <hex>" that
+// gives the bridge's USB product id (Pid, default 0C04, the C-Link bridge; 1C00 and 1C03 to 1C0D
+// are PMBus power supplies, whose node is channel 0). A read answers the bytes
 // stored for the register, as many as the command asks, zeros where nothing is stored; a write
 // stores its bytes and is acknowledged with 0xAC 0xE1; a channel with no map does not answer.
 // Boot loader packets (SimpleIO.Send and SendWithCRC) are acknowledged, and each S-record line
@@ -20,6 +22,7 @@ namespace Stubs
         public readonly SortedDictionary<int, SortedDictionary<int, byte[]>> Channels = new SortedDictionary<int, SortedDictionary<int, byte[]>>();
         public readonly List<string> Flashed = new List<string>();
         public readonly int Size;
+        public readonly int Pid = 0x0C04;
         private byte[] answer;
 
         public StandInBridge(string registerFile, int size = 64)
@@ -30,6 +33,11 @@ namespace Stubs
                 string[] parts = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 0)
                 {
+                    continue;
+                }
+                if (parts[0] == "pid")
+                {
+                    Pid = Convert.ToInt32(parts[1], 16);
                     continue;
                 }
                 int channel = int.Parse(parts[0]);

@@ -20,6 +20,7 @@ namespace BelmeVo.Tests
 
             public override void HandleFrontendEvents(EventArgs e)
             {
+                throw new FormatException("no number");
             }
         }
 
@@ -43,8 +44,15 @@ namespace BelmeVo.Tests
             host.Poll();
             Assert.Equal(800.0, (double)fan.Value);
             Assert.Contains(events, e => e.Device == fan && e.Reason == BackendPlugIn.EventArgs.UpdateReason.Updated);
-            Assert.Contains(host.Devices, d => d.Name == "Failing");
             host.Poll();
+
+            // A change the plug-in throws on is traced, and the host goes on.
+            var trace = new System.IO.StringWriter();
+            var listener = new System.Diagnostics.TextWriterTraceListener(trace);
+            System.Diagnostics.Trace.Listeners.Add(listener);
+            host.Change(host.Devices.First(d => d.Name == "Failing"));
+            System.Diagnostics.Trace.Listeners.Remove(listener);
+            Assert.Contains("E:Failing: no number", trace.ToString());
 
             fan.Mode = FanMode.Quiet;
             host.Change(fan);

@@ -118,7 +118,7 @@ namespace BelmeVo
 
         /// <summary>
         /// Passes a device changed in a frontend to its plug-in, then saves it so that the next
-        /// start restores the setting.
+        /// start restores the setting. A change the plug-in throws on is traced and not saved.
         /// </summary>
         public void Change(Device device)
         {
@@ -131,11 +131,18 @@ namespace BelmeVo
             {
                 return;
             }
-            lock (pollLock)
+            try
             {
-                kept.PlugIn.HandleFrontendEvents(new BackendPlugIn.EventArgs(kept.PlugIn, device, BackendPlugIn.EventArgs.UpdateReason.Updated, "", kept.Update));
+                lock (pollLock)
+                {
+                    kept.PlugIn.HandleFrontendEvents(new BackendPlugIn.EventArgs(kept.PlugIn, device, BackendPlugIn.EventArgs.UpdateReason.Updated, "", kept.Update));
+                }
+                device.Save();
             }
-            device.Save();
+            catch (Exception ex)
+            {
+                ConsoleTrace.TraceError(device.Name + ": " + ex.Message);
+            }
         }
     }
 }

@@ -9,8 +9,9 @@ namespace Example
 {
     /// <summary>
     /// Does Sierra2's part on a machine without WPF: creates the backend plug-ins, hands Clink a
-    /// stand-in bridge, starts the host and prints the devices.
-    /// Usage: Example.exe registers.txt polls ["device name" Parameter=value]...
+    /// stand-in bridge, starts the host and prints the devices. Firmware offers are flashed as they
+    /// come; --debug opens the trace window first.
+    /// Usage: Example.exe [--debug] registers.txt polls ["device name" Parameter=value]...
     /// </summary>
     public class Program
     {
@@ -25,15 +26,28 @@ namespace Example
                 e.Reason == BackendPlugIn.EventArgs.UpdateReason.New && d.HasData ? " HasData" : "");
         }
 
+        private static void Flash(Updates.EventArgs e)
+        {
+            Console.WriteLine("Update  {0}: {1}", e.DeviceName, e.FirmwareUpdate.Name);
+            string result = e.UpdateHandler((percent, message) => Console.WriteLine("Update  {0}%", percent), e.FirmwareUpdate, e.Node);
+            Console.WriteLine("Update  {0}: result \"{1}\"", e.DeviceName, result);
+        }
+
         public static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "--debug")
+            {
+                ConsoleTrace.ShowDebugWindow();
+                args = args.Skip(1).ToArray();
+            }
             StandInBridge bridge = new StandInBridge(args[0]);
             int polls = int.Parse(args[1]);
 
             Clink clink = new Clink();
             BackendHost host = new BackendHost(new BackendPlugIn[] { clink, new Robbins(), new CpuId() });
             host.DeviceEvent += e => { lock (host) Print(e); };
-            clink.AddBridge(new Hid(bridge, 0x0C04, bridge.Size), args[0]);
+            host.UpdateEvent += Flash;
+            clink.AddBridge(new Hid(bridge, bridge.Pid, bridge.Size), args[0]);
             host.Poll();
 
             for (int i = 2; i + 1 < args.Length; i += 2)
