@@ -1,10 +1,9 @@
 // Stand-in for the system information SDK behind CpuId.pSDK, which cannot be had here. Only the
 // three calls OpenHardware.cs makes. It lists this machine's display controllers from
-// /sys/bus/pci (device class bit 32, the bit OpenHardware tests for GPUs), named by their PCI
-// vendor and device ids.
+// bus/pci under sysfs (device class bit 32, the bit OpenHardware tests for GPUs), named by their
+// PCI vendor and device ids. sysfs is the directory SYSFS_ROOT names, /sys when it is unset.
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace CpuIdSdk
 {
@@ -16,8 +15,7 @@ namespace CpuIdSdk
 
         public SystemDevices()
         {
-            string pci = "/sys/bus/pci/devices";
-            foreach (string dir in Directory.Exists(pci) ? Directory.GetDirectories(pci).OrderBy(d => d) : Enumerable.Empty<string>())
+            foreach (string dir in OpenHardwareMonitor.Hardware.SysFs.Directories(OpenHardwareMonitor.Hardware.SysFs.Path("bus", "pci", "devices")))
             {
                 // PCI base class 0x03 is a display controller.
                 if (File.ReadAllText(Path.Combine(dir, "class")).Trim().StartsWith("0x03"))

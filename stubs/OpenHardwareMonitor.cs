@@ -1,8 +1,10 @@
 // Stand-in for the OpenHardwareMonitor library (OpenHardwareMonitor.Hardware), which cannot be had
 // here. Only what OpenHardware.cs calls. It reads this machine for real: CPU load per core and in
-// total from /proc/stat, temperatures where /sys exposes them, the CPU name from /proc/cpuinfo.
+// total from /proc/stat, the CPU name from /proc/cpuinfo, and from sysfs the CPU temperatures
+// (coretemp or k10temp hwmon, else the thermal zones) and the GPUs: each hwmon named amdgpu or
+// radeon is a GpuAti, nouveau a GpuNvidia, with its temp*_input and fan*_input as sensors.
+// sysfs is read under the directory SYSFS_ROOT names, /sys when it is unset.
 // A CPU whose vendor is not GenuineIntel is reported as "amdcpu", the other kind the caller knows.
-// GPUs are not read: GPUEnabled finds none.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -109,6 +111,122 @@ namespace OpenHardwareMonitor.Hardware
         }
     }
 
+    internal static class SysFs
+    {
+        /// <summary>
+        /// A path under the sysfs root: SYSFS_ROOT when it is set, else /sys.
+        /// </summary>
+        internal static string Path(params string[] parts)
+        {
+            return System.IO.Path.Combine(new[] { Environment.GetEnvironmentVariable("SYSFS_ROOT") ?? "/sys" }.Concat(parts).ToArray());
+        }
+
+        internal static string[] Directories(string dir, string pattern = "*")
+        {
+            return Directory.Exists(dir) ? Directory.GetDirectories(dir, pattern).OrderBy(d => d).ToArray() : new string[0];
+        }
+
+        internal static string ReadText(string file)
+        {
+            try
+            {
+                return File.ReadAllText(file).Trim();
+            }
+            catch (IOException)
+            {
+                return "";
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// Reads each sensor's input file, divided by scale; an unreadable one keeps its value.
+        /// </summary>
+        internal static void Read(IEnumerable<Tuple<Sensor, string>> inputs, double scale)
+        {
+            foreach (var input in inputs)
+            {
+                double value;
+                if (double.TryParse(ReadText(input.Item2), out value))
+                {
+                    input.Item1.Value = (float)(value / scale);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// A GPU driven by amdgpu, radeon or nouveau, read from its hwmon directory.
+    /// </summary>
+    public class HwmonGPU : IHardware
+    {
+        private readonly List<Tuple<Sensor, string>> temperatures = new List<Tuple<Sensor, string>>();
+        private readonly List<Tuple<Sensor, string>> fans = new List<Tuple<Sensor, string>>();
+
+        internal static List<IHardware> Find()
+        {
+            List<IHardware> gpus = new List<IHardware>();
+            int ati = 0, nvidia = 0;
+            foreach (string dir in SysFs.Directories(SysFs.Path("class", "hwmon")))
+            {
+                string driver = SysFs.ReadText(System.IO.Path.Combine(dir, "name"));
+                if (driver == "amdgpu" || driver == "radeon")
+                {
+                    gpus.Add(new HwmonGPU(dir, driver, HardwareType.GpuAti, new Identifier("atigpu", (ati++).ToString())));
+                }
+                else if (driver == "nouveau")
+                {
+                    gpus.Add(new HwmonGPU(dir, driver, HardwareType.GpuNvidia, new Identifier("nvidiagpu", (nvidia++).ToString())));
+                }
+            }
+            return gpus;
+        }
+
+        private HwmonGPU(string dir, string driver, HardwareType type, Identifier identifier)
+        {
+            // The driver, and the PCI vendor and device ids where the hwmon's device gives them.
+            string ids = SysFs.ReadText(System.IO.Path.Combine(dir, "device", "vendor")) + ":" + SysFs.ReadText(System.IO.Path.Combine(dir, "device", "device"));
+            Name = ids == ":" ? driver : driver + " " + ids;
+            HardwareType = type;
+            Identifier = identifier;
+            foreach (string input in Directory.GetFiles(dir, "temp*_input").OrderBy(f => f))
+            {
+                string label = SysFs.ReadText(input.Replace("_input", "_label"));
+                temperatures.Add(Tuple.Create(new Sensor(this, SensorType.Temperature, label == "" ? "GPU Core" : label, temperatures.Count), input));
+            }
+            foreach (string input in Directory.GetFiles(dir, "fan*_input").OrderBy(f => f))
+            {
+                fans.Add(Tuple.Create(new Sensor(this, SensorType.Fan, "GPU Fan", fans.Count), input));
+            }
+            Update();
+        }
+
+        public string Name { get; }
+        public HardwareType HardwareType { get; }
+        public Identifier Identifier { get; }
+        public IHardware[] SubHardware { get { return new IHardware[0]; } }
+        public ISensor[] Sensors { get { return temperatures.Concat(fans).Select(t => t.Item1).ToArray(); } }
+
+        public void Update()
+        {
+            SysFs.Read(temperatures, 1000.0);
+            SysFs.Read(fans, 1.0);
+        }
+
+        public string GetReport()
+        {
+            return "Name: " + Name + "\nIdentifier: " + Identifier + "\n";
+        }
+
+        public void Accept(IVisitor visitor)
+        {
+            visitor.VisitHardware(this);
+        }
+    }
+
     public class Computer : IComputer
     {
         private readonly List<IHardware> hardware = new List<IHardware>();
@@ -128,6 +246,14 @@ namespace OpenHardwareMonitor.Hardware
                 IHardware cpu = CPU.GenericCPU.Create();
                 hardware.Add(cpu);
                 HardwareAdded?.Invoke(cpu);
+            }
+            if (GPUEnabled)
+            {
+                foreach (IHardware gpu in HwmonGPU.Find())
+                {
+                    hardware.Add(gpu);
+                    HardwareAdded?.Invoke(gpu);
+                }
             }
         }
 
@@ -197,16 +323,16 @@ namespace OpenHardwareMonitor.Hardware.CPU
             loads.Add(new Sensor(this, SensorType.Load, "CPU Total", loads.Count));
 
             // coretemp (Intel) and k10temp (AMD) hwmon drivers, else the thermal zones.
-            foreach (string dir in Directory.Exists("/sys/class/hwmon") ? Directory.GetDirectories("/sys/class/hwmon") : new string[0])
+            foreach (string dir in SysFs.Directories(SysFs.Path("class", "hwmon")))
             {
-                string driver = ReadText(Path.Combine(dir, "name"));
+                string driver = SysFs.ReadText(Path.Combine(dir, "name"));
                 if (driver != "coretemp" && driver != "k10temp")
                 {
                     continue;
                 }
                 foreach (string input in Directory.GetFiles(dir, "temp*_input").OrderBy(f => f))
                 {
-                    string label = ReadText(input.Replace("_input", "_label"));
+                    string label = SysFs.ReadText(input.Replace("_input", "_label"));
                     if (label == "" || label.StartsWith("Package") || label == "Tctl" || label == "Tdie")
                     {
                         label = "CPU Package";
@@ -214,9 +340,9 @@ namespace OpenHardwareMonitor.Hardware.CPU
                     AddTemperature(label, input);
                 }
             }
-            if (temperatures.Count == 0 && Directory.Exists("/sys/class/thermal"))
+            if (temperatures.Count == 0)
             {
-                foreach (string dir in Directory.GetDirectories("/sys/class/thermal", "thermal_zone*").OrderBy(f => f))
+                foreach (string dir in SysFs.Directories(SysFs.Path("class", "thermal"), "thermal_zone*"))
                 {
                     AddTemperature("CPU Package", Path.Combine(dir, "temp"));
                 }
@@ -227,22 +353,6 @@ namespace OpenHardwareMonitor.Hardware.CPU
         private void AddTemperature(string name, string file)
         {
             temperatures.Add(Tuple.Create(new Sensor(this, SensorType.Temperature, name, temperatures.Count), file));
-        }
-
-        private static string ReadText(string file)
-        {
-            try
-            {
-                return File.ReadAllText(file).Trim();
-            }
-            catch (IOException)
-            {
-                return "";
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return "";
-            }
         }
 
         /// <summary>
@@ -278,14 +388,7 @@ namespace OpenHardwareMonitor.Hardware.CPU
                 }
             }
             lastTicks = ticks;
-            foreach (var t in temperatures)
-            {
-                double milli;
-                if (double.TryParse(ReadText(t.Item2), out milli))
-                {
-                    t.Item1.Value = (float)(milli / 1000.0);
-                }
-            }
+            SysFs.Read(temperatures, 1000.0);
         }
 
         public string GetReport()
