@@ -112,7 +112,9 @@ namespace BelmeVo.Tests
         {
             Assert.Equal(8.0, Linear.ToFloat(0xF810));
             Assert.Equal(-8.0, Linear.ToFloat(0xFFF0));
-            Assert.Equal(0.0, Linear.ToFloat(new byte[] { 1, 2, 3 }));
+            Assert.Equal(0.0, Linear.ToFloat(new byte[] { 1 }));
+            // An odd mantissa is taken as it is: 0xC1 * 2^-1.
+            Assert.Equal(96.5, Linear.ToFloat(0xF8C1));
             byte[] b = Linear.FromFloat(8.0, 1);
             Assert.Equal(new byte[] { 0x10, 0xF8 }, b);
             Assert.Equal(8.0, Linear.ToFloat(b));
@@ -130,6 +132,11 @@ namespace BelmeVo.Tests
             Assert.Null((double[])empty);
             TextObject d = new double[] { 1.5, 2 };
             Assert.Equal(new double[] { 1.5, 2 }, (double[])d);
+            // Empty arrays come back empty, and a pointer above 32 bits comes back whole.
+            Assert.Empty((int[])(TextObject)new int[0]);
+            Assert.Empty((byte[])(TextObject)new byte[0]);
+            Assert.Empty((double[])(TextObject)new double[0]);
+            Assert.Equal(new IntPtr(0x123456789L), (IntPtr)(TextObject)new IntPtr(0x123456789L));
             Assert.True((bool)(TextObject)"True");
             Assert.False((bool)(TextObject)"yes");
             Assert.Equal(0, (int)(TextObject)"abc");

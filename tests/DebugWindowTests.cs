@@ -27,6 +27,15 @@ namespace BelmeVo.Tests
             Assert.Equal("E:debug window test", field(line, "Text"));
             Assert.Equal(Color.Red, field(line, "Color"));
 
+            // Lines from this (non-UI) thread show too, one with an unclosed id tag among them.
+            form.AppendText("x {ID-12 no close");
+            form.AppendText("W:from a worker", Color.DarkOrange);
+            for (int i = 0; i < 100 && items().Length < 3; i++)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.Equal(new[] { "E:debug window test", "x {ID-12 no close", "W:from a worker" }, Array.ConvertAll(items(), item => (string)field(item, "Text")));
+
             ConsoleTrace.HideDebugWindow();
             Assert.False((bool)form.Invoke(new Func<bool>(() => form.Visible)));
             ConsoleTrace.TraceError("while hidden");

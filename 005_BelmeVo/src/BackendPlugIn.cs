@@ -97,9 +97,10 @@ namespace BelmeVo
         /// </summary>
         public void RaiseBackendEvent(EventArgs e)
         {
-            if (this.BackendEventField != null)
+            var handler = this.BackendEventField;
+            if (handler != null)
             {
-                this.BackendEventField(e);
+                handler(e);
             }
         }
 
@@ -136,9 +137,10 @@ namespace BelmeVo
         /// </summary>
         public virtual void RaiseUpdateEvent ( Func<Action<int, String>, FirmwareVersion, object, string> f, string name, FirmwareVersion file, object node)
         {
-            if (this.UpdateEventField != null)
+            var handler = this.UpdateEventField;
+            if (handler != null)
             {
-                this.UpdateEventField(new Updates.EventArgs(f, name, file, node));
+                handler(new Updates.EventArgs(f, name, file, node));
             }
         }
 

@@ -236,8 +236,8 @@ namespace BelmeVo
         }
 
         /// <summary>
-        /// Array elements are joined with '|'. A null array stores an empty string rather than
-        /// null, and that empty string reads back as a single element.
+        /// Array elements are joined with '|'. An empty array stores an empty string, which reads
+        /// back as an empty array.
         /// </summary>
         public static implicit operator TextObject(double[] xyz)
         {
@@ -319,9 +319,8 @@ namespace BelmeVo
             if (text.data == null)
                 return IntPtr.Zero;
 
-            // The text is read as unsigned 32-bit, so pointer values above uint.MaxValue cannot be
-            // read back.
-            return (IntPtr)UInt32.Parse(text.data);
+            // The text is the pointer's signed 64-bit value, as IntPtr.ToString writes it.
+            return (IntPtr)Int64.Parse(text.data);
         }
 
         public static implicit operator uint(TextObject text)
@@ -363,7 +362,7 @@ namespace BelmeVo
             if (text.data == null)
                 return null;
 
-            string[] strName = text.data.Split('|');
+            string[] strName = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
             int count = strName.Length;
             double[] doubles = new double[count];
             for (int i = 0; i < count; i++)
@@ -388,7 +387,7 @@ namespace BelmeVo
             if (text.data == null)
                 return null;
 
-            string[] strName = text.data.Split('|');
+            string[] strName = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
             int count = strName.Length;
             int[] ints = new int[count];
             for (int i = 0; i < count; i++)
@@ -402,7 +401,7 @@ namespace BelmeVo
             if (text.data == null)
                 return null;
 
-            string[] strName = text.data.Split('|');
+            string[] strName = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
             int count = strName.Length;
             byte[] ints = new byte[count];
             for (int i = 0; i < count; i++)

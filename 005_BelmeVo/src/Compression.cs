@@ -42,6 +42,7 @@ namespace BelmeVo
                 if (u == -1) break;
                 rawlist.Add((byte)u);
             }
+            df.Close();
             byte[] raw = rawlist.ToArray();
             string infoback = Encoding.UTF8.GetString(raw);
             return infoback;

@@ -200,7 +200,10 @@ namespace BelmeVo
 
         private void bufferTimer_Tick(object sender, EventArgs e)
         {
-            refreshList();
+            if (!list_paused)
+            {
+                refreshList();
+            }
         }
 
         private void ConsoleTraceForm_FormClosing(object sender, FormClosingEventArgs e)
@@ -252,13 +255,20 @@ namespace BelmeVo
 
             if (!this.Visible) return;
 
-            // The tag is parsed only when "{ID-" appears after the first character. For "x
-            // {ID-12345} msg", index becomes 6 and index2 is 11, so id is "12345".
-            int index = s.IndexOf("{ID-");
-            if (index > 0)
+            // Lines from other threads are passed to the form's thread, which alone touches the
+            // controls, the timer and Buffer.
+            if (this.InvokeRequired)
             {
-                int index2 = s.IndexOf("} ");
+                this.Invoke(new Action(() => AppendText(s, c)));
+                return;
+            }
 
+            // The tag is parsed only when "{ID-" appears after the first character and "} "
+            // follows it. For "x {ID-12345} msg", index becomes 6 and index2 is 11, so id is "12345".
+            int index = s.IndexOf("{ID-");
+            int index2 = (index > 0) ? s.IndexOf("} ", index) : -1;
+            if (index2 > 0)
+            {
                 index += 4;
 
                 string id = s.Substring(index, index2 - index);

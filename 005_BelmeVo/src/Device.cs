@@ -35,12 +35,14 @@ namespace BelmeVo
         {
             if (knownDevices.ContainsKey(d.Udid))
             {
-                // The out argument overwrites d with the instance that was stored, so the removed
-                // flag below is set on the registered object.
-                while (!knownDevices.TryRemove(d.Udid, out d))
+                // The out argument gives the instance that was stored, so the removed flag below
+                // is set on the registered object; if another thread removed it first, on d.
+                Device stored;
+                while (!knownDevices.TryRemove(d.Udid, out stored) && knownDevices.ContainsKey(d.Udid))
                 {
                     Thread.Sleep(100);
                 }
+                d = stored ?? d;
             }
 
             d._removed = true;
@@ -281,12 +283,9 @@ namespace BelmeVo
                 return null;
             }
 
-            if (!knownDevices.ContainsKey(u))
-            {
-                return null;
-            }
-
-            return knownDevices[u];
+            Device d;
+            knownDevices.TryGetValue(u, out d);
+            return d;
         }
 
         public static List<Device> Select(Func<Device, bool> condition)

@@ -128,7 +128,7 @@ namespace BelmeVo
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
             }
-            catch { }
+            catch (Exception e) { ConsoleTrace.TraceError("Frontend plug-in: " + e.Message); }
         }
         
         /// <summary>

@@ -24,12 +24,6 @@ namespace BelmeVo
                 mant = -(0x800 - mant);
             }
 
-            // Odd mantissas are bumped up by one before scaling.
-            if ((mant & 1) == 1)
-            {
-                mant += 1;
-            }
-
             double result = mant * Math.Pow(2, exp);
             // Halves round away from zero, the same way for negative and positive values.
             result = Math.Round(result, 1, MidpointRounding.AwayFromZero);
@@ -39,8 +33,8 @@ namespace BelmeVo
 
         public static double ToFloat(byte[] data, int start_index = 0)
         {
-            // Only exactly two bytes are accepted, so any non-zero start_index goes out of range.
-            if (data == null || data.Length != 2)
+            // The two bytes at start_index are decoded; a buffer too short for them gives 0.
+            if (data == null || data.Length < start_index + 2)
             {
                 return 0.0;
             }

@@ -36,7 +36,9 @@ namespace BelmeVo
                 string key = name.Substring(0, i);
                 name = name.Substring(i + 1);
 
+                RegistryKey parent = registry;
                 registry = registry.CreateSubKey(key);
+                if (parent != Key) parent.Close();
             }
 
             if (t == typeof(String))
@@ -53,6 +55,7 @@ namespace BelmeVo
                     registry.SetValue(name, value.ToString());
                 }
             }
+            if (registry != Key) registry.Close();
         }
         
         /// <summary>
@@ -68,10 +71,13 @@ namespace BelmeVo
                 string key = name.Substring(0, i);
                 name = name.Substring(i + 1);
 
+                RegistryKey parent = registry;
                 registry = registry.CreateSubKey(key);
+                if (parent != Key) parent.Close();
             }
 
             registry.DeleteValue(name, false);
+            if (registry != Key) registry.Close();
         }
 
         /// <summary>
@@ -88,7 +94,9 @@ namespace BelmeVo
                 string key = name.Substring(0, i);
                 name = name.Substring(i + 1);
 
+                RegistryKey parent = registry;
                 registry = registry.CreateSubKey(key);
+                if (parent != Key) parent.Close();
             }
 
             lock (locker)
@@ -103,6 +111,7 @@ namespace BelmeVo
                     result = (string)registry.GetValue(name, def);
                 }
             }
+            if (registry != Key) registry.Close();
             return result;
         }
 
