@@ -149,6 +149,11 @@ namespace BelmeVo.Tests
             Change(clink, fan);
             Assert.Equal("02", Hex(registers[0x12]));
             Assert.Equal("7F", Hex(registers[0x13]));
+            fan.Device.Mode = FanMode.Rpm;
+            fan.Device.Parameter["TargetRpm"] = 1500.5;
+            Change(clink, fan);
+            Assert.Equal("04", Hex(registers[0x12]));
+            Assert.Equal("DC05", Hex(registers[0x14]));
 
             var led = Find(events, "Commander Mini LED");
             Assert.Equal("#FF0000", (string)led.Device.Value);
@@ -168,6 +173,20 @@ namespace BelmeVo.Tests
             registers[0x16] = new byte[] { 0x20, 0x03 };
             Assert.True(fan.Update(fan.Device, false));
             Assert.Equal(800.0, (double)fan.Device.Value);
+
+            // Firmware 1.0.0 gets the gradient colour from the host, as a fixed colour: above the
+            // highest point, the highest colour.
+            var old = new Clink();
+            var oldEvents = Events(old);
+            StandInBridge oldBridge = Bridge(CommanderMini.Replace("0 01 0610", "0 01 0010"));
+            old.AddBridge(new Hid(oldBridge, 0x0C04, 64), "hydro 1.0.0");
+            var oldLed = Find(oldEvents, "Commander Mini LED");
+            oldLed.Device.Parameter["Mode"] = 3;
+            oldLed.Device.Parameter["TempColor_Temp"] = new double[] { 10, 20, 25 };
+            oldLed.Device.Controller = Find(oldEvents, "Commander Mini Temp 4").Device.Udid;
+            Change(old, oldLed);
+            Assert.Equal("00", Hex(oldBridge.Channels[0][0x06]));
+            Assert.Equal("FF0000000000000000000000", Hex(oldBridge.Channels[0][0x0B]));
         }
 
         [Fact]

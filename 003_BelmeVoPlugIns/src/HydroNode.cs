@@ -135,7 +135,7 @@ namespace BelmeVo.PlugIns
 							name += (4 - tempChannel).ToString();
 						}
 						else {
-							name += (4 - tempChannel).ToString();
+							name += (1 + tempChannel).ToString();
 						}
 					}
 					Device dev = node.CreateDevice(name, tempChannel, DeviceType.Temp, new ParameterList { {"Channel", tempChannel} });
@@ -226,9 +226,8 @@ namespace BelmeVo.PlugIns
 						break;
 					case FanMode.Rpm:
 						type |= 4;
-						// TargetRpm is written elsewhere as a double, so this unboxing cast to
-						// short requires a boxed short in the parameter.
-						short fan_rpm = (short) device.Parameter["TargetRpm"];
+						// TargetRpm is stored as a double, so it is read as one and truncated.
+						short fan_rpm = (short)(double) device.Parameter["TargetRpm"];
 						commands.Add(new Command(channel, 0x14, fan_rpm));
 						break;
 					case FanMode.Default:
@@ -253,9 +252,9 @@ namespace BelmeVo.PlugIns
 							byte[] rpmInts = BitConverter.GetBytes((short) rpms[i]);
 							rpmsBuffer[i * 2] = rpmInts[0];
 							rpmsBuffer[i * 2 + 1] = rpmInts[1];
-							// The temperature is truncated to whole degrees before scaling. For
-							// example, 30.7 becomes 30, and 30 * 256 = 7680.
-							byte[] tempInts = BitConverter.GetBytes((short)((short) temps[i] * 256));
+							// The temperature is scaled to 8.8 fixed point. For example, 30.5 * 256 =
+							// 7808.
+							byte[] tempInts = BitConverter.GetBytes((short)(temps[i] * 256));
 							tempsBuffer[i * 2] = tempInts[0];
 							tempsBuffer[i * 2 + 1] = tempInts[1];
 						}
@@ -505,7 +504,6 @@ namespace BelmeVo.PlugIns
 
 			// Workaround for older commands - do the mode interpolation manually
 			if (ledWorkaround && mode == 3) {
-				mode = 0; // constant
 				int ii = 0;
 				double ff = 0.0;
 				if (temp < temps[0]) {
@@ -523,10 +521,10 @@ namespace BelmeVo.PlugIns
 					ii = 1;
 					ff = (temp - temps[1]) / (temps[2] - temps[1]);
 				}
-				else if (temp > temps[2]) {
+				else if (temp >= temps[2]) {
 					// high
-					ii = 2;
-					ff = 0.0;
+					ii = 1;
+					ff = 1.0;
 				}
 				byte[] col1 = RgbString.ToRgb(tempsrgb[ii], white);
 				byte[] col2 = RgbString.ToRgb(tempsrgb[ii + 1], white);
@@ -564,6 +562,9 @@ namespace BelmeVo.PlugIns
 						mode = (byte)(0xC0 + tempChannel);
 						commands.Add(new Command(channel, 0x09, GetTemps(temps)));
 						commands.Add(new Command(channel, 0x0A, GetSteps(tempsrgb, 3, white))); // linearize
+					}
+					else {
+						mode = 0; // constant, in the colour interpolated above
 					}
 					break;
 			}

@@ -299,7 +299,7 @@ namespace BelmeVo.PlugIns {
                     var ctrl = Device.FromUdid(controller);
                     if (ctrl != null) {
                         short commit = (short)(((double)ctrl.Value) * 256);
-                        changed |= this.io.Write(
+                        this.io.Write(
                             new Command(this.channel, 26 + fanChannel, (short)commit)
                         );
                     }

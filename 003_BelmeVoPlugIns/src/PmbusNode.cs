@@ -166,9 +166,9 @@ namespace BelmeVo.PlugIns
 
             bool changed = false;
             bool limitwasfound;
-            // The device value holds the rail's 12V page index, set from its channel when it was
-            // created.
-            int subdevicenum = (int)pcieDevice.Value;
+            // The device value holds the rail's channel plus one (see new_power_device), so the
+            // rail's 12V page index is one less.
+            int subdevicenum = (int)pcieDevice.Value - 1;
             double limit;
             double current = (double)pcieDevice.Parameter["Current"];
 
@@ -414,12 +414,13 @@ namespace BelmeVo.PlugIns
         {
             byte[] rawval = null;
 
-            // With a zero starting value the first read is taken as is; the Linear.ToFloat result
-            // is used without a null check.
+            // With a zero starting value the first read is taken as is; a failed read gives 0 and
+            // reports failure.
             if (value == 0)
             {
-                value = Linear.ToFloat(DataRead(register, 2));
-                return true;
+                rawval = DataRead(register, 2);
+                value = Linear.ToFloat(rawval);
+                return (rawval != null);
             }
             for (int j = 0; j < 2; j++)
             {
@@ -665,7 +666,7 @@ namespace BelmeVo.PlugIns
             })
             );
             // Stores channel+1 as the device value; the aux updater uses it as the main page and
-            // the PCIe updater as the 12V page.
+            // the PCIe updater, less one, as the 12V page.
             dev.Value = (Channel + 1);
 
             return dev;

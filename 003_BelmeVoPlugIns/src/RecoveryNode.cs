@@ -63,7 +63,10 @@ namespace BelmeVo.PlugIns
 
 			byte model = returns[0].Data[0];
 			List<FirmwareRef> images = Clink.Update.GetUpdateImages(model, 0);
-			// Sorts newest first. An empty list makes images[0] throw.
+			if (images.Count == 0) {
+				return "No firmware image for node " + model;
+			}
+			// Sorts newest first.
 			images.Sort((x, y) => (x.version != y.version) ? ((x.version >= y.version) ? -1 : 1) : 0);
 
 			FirmwareRef bestImage = images[0];

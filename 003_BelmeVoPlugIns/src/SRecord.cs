@@ -69,8 +69,10 @@ namespace BelmeVo.PlugIns
                 // Splitting on "S1" only rebuilds S1 records; other types stay joined to their
                 // neighbours.
                 string[] lines = file_lines[0].Split(new string[] { "S1" }, StringSplitOptions.RemoveEmptyEntries);
+                // A piece before the first "S1", such as an S0 header, keeps its own type.
                 for (int i = 0; i < lines.Length; i++)
-                    lines[i] = "S1" + lines[i];
+                    if (i > 0 || file_lines[0].StartsWith("S1"))
+                        lines[i] = "S1" + lines[i];
                 file_lines = lines.ToList();
             }
 
@@ -137,7 +139,7 @@ namespace BelmeVo.PlugIns
             byte data;
             for (int i = 0; i < 0x10; i++)
             {
-                data = progROM[addr + i];
+                data = progROM[(addr + i) % SIZE_ROM];
                 crc += data;
                 ret += data.ToString("X2");
             }
