@@ -38,6 +38,7 @@ namespace BelmeVo.Tests
             WriteFile(gpu, "name", "amdgpu");
             WriteFile(gpu, "temp1_input", "60000");
             WriteFile(gpu, "fan1_input", "1500");
+            WriteFile(Path.Combine(sys, "class", "hwmon", "hwmon2"), "name", "amdgpu");
             Environment.SetEnvironmentVariable("SYSFS_ROOT", sys);
             try
             {
@@ -53,8 +54,10 @@ namespace BelmeVo.Tests
                 Assert.Equal(DeviceGroup.CPU, Device.FromUdid(load.Parent).Group);
                 Device cpuTemp = find(d => d.Type == DeviceType.Temp && d.Parent == Device.FromUdid(load.Parent).Udid);
                 Assert.Equal(cpuTemp.Udid, (Guid)load.Parameter["Controller"]);
-                Device gpuNode = find(d => d.Class == DeviceClass.Node && d.Group == DeviceGroup.GPU);
-                Assert.Equal("amdgpu", gpuNode.Name);
+                Device gpuNode = find(d => d.Class == DeviceClass.Node && d.Name == "amdgpu");
+                Assert.Equal(DeviceGroup.GPU, gpuNode.Group);
+                // A second GPU of the same kind is a node of its own.
+                Assert.NotNull(find(d => d.Class == DeviceClass.Node && d.Name == "amdgpu 2"));
                 Device gpuTemp = find(d => d.Type == DeviceType.Temp && d.Parent == gpuNode.Udid);
                 Device fan = find(d => d.Type == DeviceType.Fan && d.Parent == gpuNode.Udid);
                 Assert.Equal(60.0, (double)gpuTemp.Value);

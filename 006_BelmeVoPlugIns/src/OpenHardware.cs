@@ -155,14 +155,14 @@ namespace BelmeVo.PlugIns
 
             double totalvalue = 0;
 
-            double[] loadsArray = new double[loads.Count-1];
+            double[] loadsArray = new double[Math.Max(loads.Count - 1, 0)];
             for (int i =0;i< loads.Count - 1; i++)
             {
                 loadsArray[i] = loads[i];
                 totalvalue += loads[i];
             }
 
-            loadDevice.Value = totalvalue / (loads.Count - 1);
+            loadDevice.Value = totalvalue / Math.Max(loads.Count - 1, 1);
             loadDevice.Parameter["Loads"] = loadsArray;
             loadDevice.AddCallback(parentClass, parentClass.updateOhmDevice);
             return loadDevice;
