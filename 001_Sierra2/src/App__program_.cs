@@ -35,13 +35,13 @@ namespace Sierra2
                 using (GZipStream decompression = new GZipStream(stream, CompressionMode.Decompress, true))
                 {
                     // The first pass reads four bytes at a time only to count the decompressed
-                    // length, and stops at the first read that returns fewer than four.
+                    // length, and stops at the first read that returns nothing.
                     do
                     {
                         count = decompression.Read(unzippedBytes, 0, 4);
                         wrbuffer += count;
                     }
-                    while (count == 4);
+                    while (count > 0);
                 }
                 // Rewind so the second pass decompresses from the start into a buffer of exactly
                 // the counted size.
@@ -49,7 +49,10 @@ namespace Sierra2
                 bytes = new byte[wrbuffer];
                 using (GZipStream decompression = new GZipStream(stream, CompressionMode.Decompress))
                 {
-                    decompression.Read(bytes, 0, wrbuffer);
+                    // A read may return fewer bytes than asked for, so it is repeated until the
+                    // buffer is full.
+                    for (count = 0; count < wrbuffer; )
+                        count += decompression.Read(bytes, count, wrbuffer - count);
                 }
                 name = name.Replace(".gz.dll", ".dll");
             }

@@ -355,7 +355,8 @@ namespace Sierra2
 			ConfirmProfileSave();
 
 			var dispatcher = System.Windows.Application.Current.Dispatcher;
-			dispatcher.InvokeShutdown();
+			if (isExit)
+				dispatcher.InvokeShutdown();
 			// When the user chose to stay, the close is cancelled and the exiting flag is cleared
 			// again.
 			if (!isExit)
@@ -452,9 +453,6 @@ namespace Sierra2
 		/// <param name="message">The message.</param>
 		public void Handle(OpenConfigEvent message)
 		{
-			// Makes the next Grid_MouseLeftButtonUp return early, so the click that opened the
-			// config pane does not close it straight away.
-			click_handled = true;
 			var isOpen = message.IsOpen;
 			if (message.ToggleOpenClose)
 			{
@@ -469,6 +467,9 @@ namespace Sierra2
 			}
 			if (isOpen)
 			{
+				// Makes the next Grid_MouseLeftButtonUp return early, so the click that opened the
+				// config pane does not close it straight away.
+				click_handled = true;
 				mainDock.FlyoutBehavior.OnPaneActivated(area, configPane);
 			}
 			else
@@ -647,9 +648,8 @@ namespace Sierra2
 
             private void OpenPane(IFlyoutHost host, RadPane pane)
             {
-                // The requested pane is remembered. When another pane's close timer fires,
-                // OnClosingTimerTimeout selects this one and starts its open timer.
-                this.nextPane = pane;
+                // A switch still pending from an earlier request is dropped.
+                this.nextPane = null;
                 if (host.CurrentState == FlyoutState.NotShown)
                 {
                     host.SetSelectedPane(pane);
@@ -664,8 +664,9 @@ namespace Sierra2
                 }
                 else if (pane != host.SelectedPane)
                 {
-                    // A different pane is showing, so it closes first, and the switch happens in
-                    // OnClosingTimerTimeout.
+                    // A different pane is showing, so it closes first. The requested pane is
+                    // remembered, and OnClosingTimerTimeout selects it and starts its open timer.
+                    this.nextPane = pane;
                     host.StartCloseTimer();
                 }
                 else if (host.CurrentState == FlyoutState.ClosingTimer)
