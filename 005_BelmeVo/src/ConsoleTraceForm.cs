@@ -264,7 +264,8 @@ namespace BelmeVo
             }
 
             // The tag is parsed only when "{ID-" appears after the first character and "} "
-            // follows it. For "x {ID-12345} msg", index becomes 6 and index2 is 11, so id is "12345".
+            // follows it. For "x {ID-12345} msg", index becomes 6 and index2 is 11, so id is
+            // "12345".
             int index = s.IndexOf("{ID-");
             int index2 = (index > 0) ? s.IndexOf("} ", index) : -1;
             if (index2 > 0)
