@@ -68,26 +68,26 @@ namespace BelmeVo
                 // Lock-free subscribe. CompareExchange installs the combined delegate only if the
                 // field still holds the snapshot. Otherwise it retries with the newer value, so
                 // concurrent subscribers never overwrite each other.
-                EventHandler handler2, handler = this.BackendEventField;
+                EventHandler comparedHandler, newHandler = this.BackendEventField;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler handler3 = handler2 + value;
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.BackendEventField, handler3, handler2);
+                    comparedHandler = newHandler;
+                    EventHandler updatedHandler = comparedHandler + value;
+                    newHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.BackendEventField, updatedHandler, comparedHandler);
                 }
-                while (handler != handler2);
+                while (newHandler != comparedHandler);
             }
             remove
             {
                 // Same retry loop as add, so a concurrent add or remove is not lost.
-                EventHandler handler2, handler = this.BackendEventField;
+                EventHandler comparedHandler, newHandler = this.BackendEventField;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler handler3 = handler2 - value;
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.BackendEventField, handler3, handler2);
+                    comparedHandler = newHandler;
+                    EventHandler updatedHandler = comparedHandler - value;
+                    newHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.BackendEventField, updatedHandler, comparedHandler);
                 }
-                while (handler != handler2);
+                while (newHandler != comparedHandler);
             }
         }
 
@@ -110,25 +110,25 @@ namespace BelmeVo
             add
             {
                 // Same lock-free compare-and-retry pattern as BackendEvent.
-                Updates.EventHandler handler2, handler = this.UpdateEventField;
+                Updates.EventHandler comparedHandler, newHandler = this.UpdateEventField;
                 do
                 {
-                    handler2 = handler;
-                    Updates.EventHandler handler3 = handler2 + value;
-                    handler = System.Threading.Interlocked.CompareExchange<Updates.EventHandler>(ref this.UpdateEventField, handler3, handler2);
+                    comparedHandler = newHandler;
+                    Updates.EventHandler updatedHandler = comparedHandler + value;
+                    newHandler = System.Threading.Interlocked.CompareExchange<Updates.EventHandler>(ref this.UpdateEventField, updatedHandler, comparedHandler);
                 }
-                while (handler != handler2);
+                while (newHandler != comparedHandler);
             }
             remove
             {
-                Updates.EventHandler handler2, handler = this.UpdateEventField;
+                Updates.EventHandler comparedHandler, newHandler = this.UpdateEventField;
                 do
                 {
-                    handler2 = handler;
-                    Updates.EventHandler handler3 = handler2 - value;
-                    handler = System.Threading.Interlocked.CompareExchange<Updates.EventHandler>(ref this.UpdateEventField, handler3, handler2);
+                    comparedHandler = newHandler;
+                    Updates.EventHandler updatedHandler = comparedHandler - value;
+                    newHandler = System.Threading.Interlocked.CompareExchange<Updates.EventHandler>(ref this.UpdateEventField, updatedHandler, comparedHandler);
                 }
-                while (handler != handler2);
+                while (newHandler != comparedHandler);
             }
         }
 

@@ -190,83 +190,83 @@ namespace BelmeVo
             return false;
         }
 
-        public static implicit operator TextObject(string xyz)
+        public static implicit operator TextObject(string value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(double xyz)
+        public static implicit operator TextObject(double value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(int xyz)
+        public static implicit operator TextObject(int value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(IntPtr xyz)
+        public static implicit operator TextObject(IntPtr value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(uint xyz)
+        public static implicit operator TextObject(uint value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(ushort xyz)
+        public static implicit operator TextObject(ushort value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(byte xyz)
+        public static implicit operator TextObject(byte value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(bool xyz)
+        public static implicit operator TextObject(bool value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
-        public static implicit operator TextObject(Guid xyz)
+        public static implicit operator TextObject(Guid value)
         {
-            return NewTextObject(xyz);
+            return NewTextObject(value);
         }
 
         /// <summary>
         /// Array elements are joined with '|'. An empty array stores an empty string, which reads
         /// back as an empty array.
         /// </summary>
-        public static implicit operator TextObject(double[] xyz)
+        public static implicit operator TextObject(double[] value)
         {
             TextObject objOut = new TextObject();
-            objOut.data = String.Join("|", xyz);
+            objOut.data = String.Join("|", value);
 
             return objOut;
         }
 
-        public static implicit operator TextObject(string[] xyz)
+        public static implicit operator TextObject(string[] value)
         {
             TextObject objOut = new TextObject();
-            objOut.data = String.Join("|", xyz);
+            objOut.data = String.Join("|", value);
 
             return objOut;
         }
 
-        public static implicit operator TextObject(int[] xyz)
+        public static implicit operator TextObject(int[] value)
         {
             TextObject objOut = new TextObject();
-            objOut.data = String.Join("|", xyz);
+            objOut.data = String.Join("|", value);
 
             return objOut;
         }
 
-        public static implicit operator TextObject(byte[] xyz)
+        public static implicit operator TextObject(byte[] value)
         {
             TextObject objOut = new TextObject();
-            objOut.data = String.Join("|", xyz);
+            objOut.data = String.Join("|", value);
 
             return objOut;
         }
@@ -362,11 +362,11 @@ namespace BelmeVo
             if (text.data == null)
                 return null;
 
-            string[] strName = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-            int count = strName.Length;
+            string[] parts = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            int count = parts.Length;
             double[] doubles = new double[count];
             for (int i = 0; i < count; i++)
-                double.TryParse(strName[i], out doubles[i]);
+                double.TryParse(parts[i], out doubles[i]);
             return doubles;
         }
 
@@ -377,8 +377,8 @@ namespace BelmeVo
 
             // Elements that contain '|' cannot be told apart from two elements, so a string[]
             // round-trip only works without that character.
-            string[] strName = text.data.Split('|');
-            return strName;
+            string[] parts = text.data.Split('|');
+            return parts;
         }
 
 
@@ -387,11 +387,11 @@ namespace BelmeVo
             if (text.data == null)
                 return null;
 
-            string[] strName = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-            int count = strName.Length;
+            string[] parts = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            int count = parts.Length;
             int[] ints = new int[count];
             for (int i = 0; i < count; i++)
-                ints[i] = int.Parse(strName[i]);
+                ints[i] = int.Parse(parts[i]);
 
             return ints;
         }
@@ -401,13 +401,13 @@ namespace BelmeVo
             if (text.data == null)
                 return null;
 
-            string[] strName = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-            int count = strName.Length;
-            byte[] ints = new byte[count];
+            string[] parts = text.data.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            int count = parts.Length;
+            byte[] bytes = new byte[count];
             for (int i = 0; i < count; i++)
-                ints[i] = Byte.Parse(strName[i]);
+                bytes[i] = Byte.Parse(parts[i]);
 
-            return ints;
+            return bytes;
         }
     }
 

@@ -21,8 +21,7 @@ namespace BelmeVo
             byte[] datacomp = mem.ToArray();
             mem.Close();
             Ascii85 codec = new Ascii85() { EnforceMarks = marks };
-            string encoded = codec.Encode(datacomp);
-            return encoded;
+            return codec.Encode(datacomp);
         }
 
         static public string Decompress( string info, bool marks = false )
@@ -44,8 +43,7 @@ namespace BelmeVo
             }
             df.Close();
             byte[] raw = rawlist.ToArray();
-            string infoback = Encoding.UTF8.GetString(raw);
-            return infoback;
+            return Encoding.UTF8.GetString(raw);
         }
     }
 }

@@ -99,7 +99,7 @@ namespace BelmeVo
             this.filterEnable.TabIndex = 0;
             this.filterEnable.Text = "Filter by ID";
             this.filterEnable.UseVisualStyleBackColor = true;
-            this.filterEnable.CheckedChanged += new EventHandler(this.checkBox1_CheckedChanged);
+            this.filterEnable.CheckedChanged += new EventHandler(this.filterEnable_CheckedChanged);
             // 
             // pauseButton
             // 
@@ -135,7 +135,7 @@ namespace BelmeVo
             this.listBox.SelectionMode = SelectionMode.None;
             this.listBox.Size = new Size(284, 192);
             this.listBox.TabIndex = 3;
-            this.listBox.DrawItem += new DrawItemEventHandler(this.listBox1_DrawItem);
+            this.listBox.DrawItem += new DrawItemEventHandler(this.listBox_DrawItem);
             // 
             // bufferTimer
             // 
@@ -159,7 +159,7 @@ namespace BelmeVo
             this.PerformLayout();
         }
 
-        private void listBox1_DrawItem(object sender, System.Windows.Forms.DrawItemEventArgs e)
+        private void listBox_DrawItem(object sender, System.Windows.Forms.DrawItemEventArgs e)
         {
             int index = e.Index;
             if (index >= 0)
@@ -167,9 +167,9 @@ namespace BelmeVo
                 ListItem li = (ListItem)listBox.Items[index];
                 // Draw the background of the ListBox control for each item.
                 e.DrawBackground();
-                using (Brush Brush2 = new SolidBrush(li.Color))
+                using (Brush brush = new SolidBrush(li.Color))
                 {
-                    e.Graphics.DrawString(li.Text, e.Font, Brush2, listBox.GetItemRectangle(index).Location);
+                    e.Graphics.DrawString(li.Text, e.Font, brush, listBox.GetItemRectangle(index).Location);
                 }
                 e.DrawFocusRectangle();
             }
@@ -177,7 +177,7 @@ namespace BelmeVo
 
         AutoCompleteStringCollection knownIDs = new AutoCompleteStringCollection();
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void filterEnable_CheckedChanged(object sender, EventArgs e)
         {
         }
 

@@ -362,7 +362,6 @@ namespace BelmeVo
             }
             else
             {
-                string creator = frame.GetMethod().DeclaringType.Name;
                 // The second comma-separated part of the assembly-qualified name is the assembly's
                 // simple name.
                 string exe = frame.GetMethod().DeclaringType.AssemblyQualifiedName.Split(new char[] { ',' })[1].Trim();
@@ -438,7 +437,6 @@ namespace BelmeVo
             }
             else
             {
-                string creator = frame.GetMethod().DeclaringType.Name;
                 string exe = frame.GetMethod().DeclaringType.AssemblyQualifiedName.Split(new char[] { ',' })[1].Trim();
                 KnownCreators[u] = exe;
 
@@ -468,7 +466,6 @@ namespace BelmeVo
             }
             else
             {
-                string creator = frame.GetMethod().DeclaringType.Name;
                 string exe = frame.GetMethod().DeclaringType.AssemblyQualifiedName.Split(new char[] { ',' })[1].Trim();
                 KnownCreators[u] = exe;
 

@@ -104,8 +104,7 @@ namespace BelmeVo
             try
             {
                 Assembly caller = Assembly.GetCallingAssembly();
-                Type called_type = null;
-                called_type = caller.GetTypes().FirstOrDefault(p => p.BaseType == typeof(Window));
+                Type called_type = caller.GetTypes().FirstOrDefault(p => p.BaseType == typeof(Window));
 
                 if (called_type == null) { return; }
 
