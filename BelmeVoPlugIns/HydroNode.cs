@@ -59,9 +59,9 @@ namespace BelmeVo.PlugIns
 
 			byte type = returns[1].Data[0];
 			byte pwm = returns[4].Data[0];
-			int target_rpm = 0;
-			double max_rpm2 = BitConverter.ToUInt16(returns[3].Data, 0);
-			double target_rpm2 = max_rpm2;
+			int nodeId = 0;
+			double max_rpm = BitConverter.ToUInt16(returns[3].Data, 0);
+			double target_rpm = max_rpm;
 
 			FanMode mode = FanMode.Default;
 			bool modeSet = false;
@@ -70,11 +70,11 @@ namespace BelmeVo.PlugIns
 			if (device.Type == DeviceType.Pump && node != null && node.Parameter.ContainsKey("NodeID")) {
 				// For these two node IDs the pump target RPM encodes the mode: 2350 means Quiet
 				// and 2950 means Performance. Any other value is treated as Quiet.
-				target_rpm = ((int)node.Parameter["NodeID"]) & 0xFF;
-				if (target_rpm != 0) {
-					if (target_rpm == 0x40 || target_rpm == 0x41) {
-						target_rpm2 = BitConverter.ToUInt16(returns[5].Data, 0);
-						switch ((int)target_rpm2) {
+				nodeId = ((int)node.Parameter["NodeID"]) & 0xFF;
+				if (nodeId != 0) {
+					if (nodeId == 0x40 || nodeId == 0x41) {
+						target_rpm = BitConverter.ToUInt16(returns[5].Data, 0);
+						switch ((int)target_rpm) {
 							case 2350:
 								mode = FanMode.Quiet;
 								break;
@@ -82,7 +82,7 @@ namespace BelmeVo.PlugIns
 								mode = FanMode.Performance;
 								break;
 							default:
-								target_rpm2 = 2350;
+								target_rpm = 2350;
 								mode = FanMode.Quiet;
 								break;
 						}
@@ -101,7 +101,7 @@ namespace BelmeVo.PlugIns
 							mode = FanMode.Pwm;
 						break;
 					case 0x04:
-						target_rpm2 = BitConverter.ToUInt16(returns[5].Data, 0);
+						target_rpm = BitConverter.ToUInt16(returns[5].Data, 0);
 						mode = FanMode.Rpm;
 						break;
 					case 0x08:
@@ -156,7 +156,7 @@ namespace BelmeVo.PlugIns
 			if (device.Type == DeviceType.Pump) {
 				// Pump speeds are reported at half their value, so every pump RPM is doubled. For
 				// example, a raw 1175 is shown as 2350.
-				target_rpm2 *= 2;
+				target_rpm *= 2;
 			}
 
 			double[] temps = new double[5];
@@ -169,7 +169,7 @@ namespace BelmeVo.PlugIns
 			}
 
 			device.Mode = mode;
-			device.Parameter["TargetRpm"] = target_rpm2;
+			device.Parameter["TargetRpm"] = target_rpm;
 			// PWM is stored as a percentage. For example, 255 / 2.55 = 100.
 			device.Parameter["TargetPwm"] = pwm / 2.55;
 			device.Parameter["CurveRpm"] = rpms;
@@ -371,13 +371,13 @@ namespace BelmeVo.PlugIns
 		/// Packs exactly three temperatures as little-endian 8.8 words, which makes 6 bytes.
 		/// </summary>
 		private static byte[] GetTemps(double[] temps) {
-			byte[] BYTEs = new byte[2 * 3];
+			byte[] bytes = new byte[2 * 3];
 			for (int i = 0; i < 3; ++i) {
-				byte[] INTs = BitConverter.GetBytes((short)(256.0 * temps[i]));
-				BYTEs[i * 2] = INTs[0];
-				BYTEs[i * 2 + 1] = INTs[1];
+				byte[] word = BitConverter.GetBytes((short)(256.0 * temps[i]));
+				bytes[i * 2] = word[0];
+				bytes[i * 2 + 1] = word[1];
 			}
-			return BYTEs;
+			return bytes;
 		}
 
 		/// <summary>
@@ -385,14 +385,14 @@ namespace BelmeVo.PlugIns
 		/// per-model white correction.
 		/// </summary>
 		private static byte[] GetSteps(string[] steps, int num, double[] gamma) {
-			byte[] BYTEs = new byte[3 * num];
+			byte[] bytes = new byte[3 * num];
 			for (int i = 0; i < num; ++i) {
-				byte[] INTs = RgbString.ToRgb(steps[i], gamma); // linearize
+				byte[] rgb = RgbString.ToRgb(steps[i], gamma); // linearize
 				for (int j = 0; j < 3; ++j) {
-					BYTEs[i * 3 + j] = INTs[j];
+					bytes[i * 3 + j] = rgb[j];
 				}
 			}
-			return BYTEs;
+			return bytes;
 		}
 
 		/// <summary>
@@ -695,9 +695,9 @@ namespace BelmeVo.PlugIns
 					throw new Exception(node.Name + " at channel " + channel + " read/write failed after retring " + tries + " times");
 				}
 
-				chs_leds = (int)returns[0].Data[0];
-				chs_temp = (int)returns[1].Data[0];
-				chs_fans = (int)returns[2].Data[0];
+				chs_leds = returns[0].Data[0];
+				chs_temp = returns[1].Data[0];
+				chs_fans = returns[2].Data[0];
 
 				name = node.Name.Replace("Corsair", "").Replace("Mini Control", "Mini").Trim() + " ";
 				node.Parameter["Prefix"] = name;
@@ -746,11 +746,11 @@ namespace BelmeVo.PlugIns
 				}
 			}
 			for (int i = 0; i < chs_fans - (hasSinglePump ? 1 : 0); ++i) {
-				string name2 = name + "Fan";
+				string fan = name + "Fan";
 				if (chs_fans > 1) {
-					name2 += " " + (1 + i).ToString();
+					fan += " " + (1 + i).ToString();
 				}
-				Device dev = node.CreateDevice(name2, i, DeviceType.Fan, new ParameterList { { "Channel", i } });
+				Device dev = node.CreateDevice(fan, i, DeviceType.Fan, new ParameterList { { "Channel", i } });
 				if (dev.IsNew) {
 					dev.AddCallback(
 						root, updateFanDevice
@@ -779,7 +779,7 @@ namespace BelmeVo.PlugIns
 			return "Unable to update device over C-Link. Connect to USB first.";
 		}
 
-		public HydroNode (BackendPlugIn root, Device m1, Device m2, SimpleIO io, int channel) : base(root, m1, m2, io, channel) {
+		public HydroNode (BackendPlugIn root, Device bridge, Device node, SimpleIO io, int channel) : base(root, bridge, node, io, channel) {
 		}
 	}
 }

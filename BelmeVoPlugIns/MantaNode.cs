@@ -131,7 +131,7 @@ namespace BelmeVo.PlugIns {
                 var batchCommands = new Commands();
                 // Turns a percentage back into a raw duty. For example, 50% becomes 127 after
                 // truncation.
-                int mode = (int)(((double)device.Get<double>(DeviceParam.TargetPwm)) * 2.55);
+                int duty = (int)(device.Get<double>(DeviceParam.TargetPwm) * 2.55);
                 // The upper nibble of the config byte selects the temperature source. The value
                 // 0x70 (channel 7) is used when the controller is not one of this node's own
                 // sensors.
@@ -148,11 +148,11 @@ namespace BelmeVo.PlugIns {
                     case FanMode.Maximum:
                     case FanMode.Pwm: // Fixed
                         if (fanMode == FanMode.Maximum)
-                            mode = 0xff;
+                            duty = 0xff;
                         tempChannel |= 0b0010;
                         // Fixed duty goes to the register after the config byte. Its second byte
                         // is written as zero.
-                        fixedRpmValue = new Command(this.channel, 33 + fanChannel * 16, new byte[] { (byte)mode, 0 });
+                        fixedRpmValue = new Command(this.channel, 33 + fanChannel * 16, new byte[] { (byte)duty, 0 });
                         break;
 
                     case FanMode.Rpm:
@@ -208,14 +208,14 @@ namespace BelmeVo.PlugIns {
                         // a failed read leaves both curves untouched.
                         hasCurveRpm = device.Parameter.ContainsKey(DeviceParam.CurveRpm);
                     } else {
-                        var buffer4 = new byte[10];
-                        var CurveRpm4 = (double[])device.Parameter[DeviceParam.CurveRpm];
+                        var buffer = new byte[10];
+                        var CurveRpm = (double[])device.Parameter[DeviceParam.CurveRpm];
                         for (int i = 0; i < 5; i++) {
-                            byte[] rpm = BitConverter.GetBytes(((short)CurveRpm4[i]));
-                            buffer4[i * 2 + 0] = rpm[0];
-                            buffer4[i * 2 + 1] = rpm[1];
+                            byte[] rpm = BitConverter.GetBytes(((short)CurveRpm[i]));
+                            buffer[i * 2 + 0] = rpm[0];
+                            buffer[i * 2 + 1] = rpm[1];
                         }
-                        batchCommands.Add(new Command(this.channel, 35 + fanChannel * 16, buffer4));
+                        batchCommands.Add(new Command(this.channel, 35 + fanChannel * 16, buffer));
                     }
 
                     if (hasCurveRpm) {
@@ -231,16 +231,16 @@ namespace BelmeVo.PlugIns {
                                 device.Set(DeviceParam.CurveTemp, CurveTemp);
                             }
                         } else {
-                            var buffer5 = new byte[10];
-                            var CurveTemp5 = (double[])device.Parameter[DeviceParam.CurveTemp];
+                            var buffer = new byte[10];
+                            var CurveTemp = (double[])device.Parameter[DeviceParam.CurveTemp];
                             for (int i = 0; i < 5; i++) {
                                 // Encodes the temperature as 8.8 fixed point. For example, 40.5 °C
                                 // becomes 10368.
-                                byte[] rpm5 = BitConverter.GetBytes(((short)(CurveTemp5[i] * 256.0)));
-                                buffer5[i * 2 + 0] = rpm5[0];
-                                buffer5[i * 2 + 1] = rpm5[1];
+                                byte[] temp = BitConverter.GetBytes(((short)(CurveTemp[i] * 256.0)));
+                                buffer[i * 2 + 0] = temp[0];
+                                buffer[i * 2 + 1] = temp[1];
                             }
-                            batchCommands.Add(new Command(this.channel, 40 + fanChannel * 16, buffer5));
+                            batchCommands.Add(new Command(this.channel, 40 + fanChannel * 16, buffer));
                         }
                     }
                 }
@@ -265,7 +265,7 @@ namespace BelmeVo.PlugIns {
             int fanChannel = device.Get<int>(DeviceParam.Channel);
             // Change is detected against the value cached by the last bulk read in Update.
             bool changed = device.Value != rpm_current[fanChannel];
-            device.Value = (double)rpm_current[fanChannel];
+            device.Value = rpm_current[fanChannel];
             device.Set(DeviceParam.MaxRpm, rpm_max[fanChannel]);
 
             // Until the fan's settings have been read once, nothing is written to the cooler. A
@@ -298,9 +298,9 @@ namespace BelmeVo.PlugIns {
                 if (!tempGuids.ContainsKey(controller)) {
                     var ctrl = Device.FromUdid(controller);
                     if (ctrl != null) {
-                        short commit = (short)(((double)ctrl.Value) * 256);
+                        short temp = (short)(((double)ctrl.Value) * 256);
                         this.io.Write(
-                            new Command(this.channel, 26 + fanChannel, (short)commit)
+                            new Command(this.channel, 26 + fanChannel, temp)
                         );
                     }
                 }
@@ -399,11 +399,11 @@ namespace BelmeVo.PlugIns {
                 }
             }
 
-            var temp = "Cooling ";
+            var prefix = "Cooling ";
             if (node.Name.Contains("H80")) {
-                temp = "H80 ";
+                prefix = "H80 ";
             } else if (node.Name.Contains("H100")) {
-                temp = "H100 ";
+                prefix = "H100 ";
             }
 
             // A reading below 10 °C is taken to mean no sensor is attached, so no device is
@@ -412,7 +412,7 @@ namespace BelmeVo.PlugIns {
                 if(this.temp_current[i] < 10)
                     continue;
 
-                var dev = node.CreateDevice(temp + " Temp " + (1 + i), i, DeviceType.Temp, new ParameterList {
+                var dev = node.CreateDevice(prefix + " Temp " + (1 + i), i, DeviceType.Temp, new ParameterList {
                     { DeviceParam.Channel, i},
                 });
                 if (dev != null && dev.IsNew) {
@@ -428,7 +428,7 @@ namespace BelmeVo.PlugIns {
                 if (rpm_current[i] < 250)
                     continue;
 
-                var device = node.CreateDevice(temp + " Fan " + (1 + i), i, DeviceType.Fan, new ParameterList {
+                var device = node.CreateDevice(prefix + " Fan " + (1 + i), i, DeviceType.Fan, new ParameterList {
                         { DeviceParam.Channel, i },
                     });
 
@@ -442,7 +442,7 @@ namespace BelmeVo.PlugIns {
                     // bound as its controller.
                     if(device.Controller == Guid.Empty)
                         if (device.Mode != FanMode.Rpm && device.Mode != FanMode.Maximum && device.Mode != FanMode.Pwm) {
-                            var dev = node.CreateDevice(temp + " Temp " + (1 + this.last_tempChannel), this.last_tempChannel, DeviceType.Temp, new ParameterList {
+                            var dev = node.CreateDevice(prefix + " Temp " + (1 + this.last_tempChannel), this.last_tempChannel, DeviceType.Temp, new ParameterList {
                                 { DeviceParam.Channel, this.last_tempChannel },
                             });
 
@@ -461,8 +461,8 @@ namespace BelmeVo.PlugIns {
 
             // A pump device is created only when the node name identifies an H80 or H100. It is
             // always on channel 4.
-            if(temp != "Cooling ") { // Only exists on H80i and H100i
-                var pump = node.CreateDevice(temp + " Pump", 0, DeviceType.Pump, new ParameterList {
+            if(prefix != "Cooling ") { // Only exists on H80i and H100i
+                var pump = node.CreateDevice(prefix + " Pump", 0, DeviceType.Pump, new ParameterList {
                     { DeviceParam.Channel, 4 },
                 });
 

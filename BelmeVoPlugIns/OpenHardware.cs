@@ -39,7 +39,7 @@ namespace BelmeVo.PlugIns
                         {
                             case SensorType.Temperature:
                                 Type h_type = sensor.Hardware.GetType();
-                                double temp = (float)(sensor.Value ?? 0f);
+                                double temp = sensor.Value ?? 0f;
                                 double old_temp = (double)node.Value;
                                 if (h_type == typeof(OpenHardwareMonitor.Hardware.CPU.AMD10CPU))
                                 {
@@ -62,13 +62,13 @@ namespace BelmeVo.PlugIns
                                         temps = new double[list.Count];
                                         for (int i = 0; i < temps.Length; i++)
                                         {
-                                            temps[i] = (float)(list[i].Value ?? 0f);
+                                            temps[i] = list[i].Value ?? 0f;
                                         }
                                     }
                                     else
                                     {
                                         temps = (double[])node.Parameter["Temps"];
-                                        temps[sensor.Index] = (float)(sensor.Value ?? 0f);
+                                        temps[sensor.Index] = sensor.Value ?? 0f;
                                     }
 
                                     double tempsum = 0;
@@ -94,9 +94,9 @@ namespace BelmeVo.PlugIns
 
                                 break;
                             case SensorType.Fan:
-                                if (((double)node.Value) != ((float)(sensor.Value ?? 0f)))
+                                if (((double)node.Value) != (sensor.Value ?? 0f))
                                 {
-                                    node.Value = (float)(sensor.Value ?? 0f);
+                                    node.Value = sensor.Value ?? 0f;
                                     node.Parameter["MaxRpm"] = sensor.Max ?? (double)node.Value;
                                     node.Parameter["Detected"] = node.Value != 0;
                                     node.UpToDate = false;
@@ -105,11 +105,11 @@ namespace BelmeVo.PlugIns
                             case SensorType.Load:
                                 double[] loads;
                                 loads = (double[])node.Parameter["Loads"];
-                                if ( sensor.Index < loads.Length && ((double)loads[sensor.Index] != (float)(sensor.Value ?? 0f)))
+                                if ( sensor.Index < loads.Length && (loads[sensor.Index] != (sensor.Value ?? 0f)))
                                 {
                                     double sum = 0;
                                     double count = loads.Length;
-                                    loads[sensor.Index] = (float)(sensor.Value ?? 0f);
+                                    loads[sensor.Index] = sensor.Value ?? 0f;
                                     for(int i=0;i< count; i++)
                                     {
                                         sum += loads[i];
@@ -141,14 +141,13 @@ namespace BelmeVo.PlugIns
 
         private Device BuildCpuModel(IHardware hw_device, Device node, string prefix)
         {
-            var node_name = hw_device.Name;
             loadDevice = node.CreateDevice(prefix + " Load", 0, DeviceType.Percent);
             List<double> loads = new List<double>();
             foreach (ISensor sens in hw_device.Sensors)
             {
                 if (sens.SensorType == SensorType.Load)
                 {
-                    loads.Add((float)(sens.Value ?? 0f));
+                    loads.Add(sens.Value ?? 0f);
                     updateVisitor.SensorMap[sens] = loadDevice;
                 }
             }
@@ -279,12 +278,12 @@ namespace BelmeVo.PlugIns
                     break;
                 case "intelcpu":
                     id = parent_name.Replace("Intel", "");
-                    var loaddevice = BuildCpuModel(hw_device, node, id);
+                    BuildCpuModel(hw_device, node, id);
                     isCPU = true;
                     break;
                 case "amdcpu":
                     id = parent_name.Replace("AMD", "");
-                    loaddevice = BuildCpuModel(hw_device, node, id);
+                    BuildCpuModel(hw_device, node, id);
                     isCPU = true;
                     break;
                 default:
@@ -326,7 +325,7 @@ namespace BelmeVo.PlugIns
                 int node_type = 286331153 * (int)dtype;
                 int nidx = (node_type) ^ sensor.Index ^ node_id;
                 Device nodeItem = node.CreateDevice(name, nidx, dtype);
-                nodeItem.Value = (float)(sensor.Value ?? 0f);
+                nodeItem.Value = sensor.Value ?? 0f;
                 if (dtype == DeviceType.Temp)
                 {
                     if (isCPU && loadDevice!=null)
@@ -337,7 +336,7 @@ namespace BelmeVo.PlugIns
                 else if(dtype == DeviceType.Fan)
                 {
                     nodeItem.Parameter["TargetPwm"] = 0d;
-                    nodeItem.Parameter["Mode"] = 7;
+                    nodeItem.Parameter["Mode"] = (int)FanMode.Default;
                     nodeItem.Parameter["TargetRpm"] = 0d;
                     nodeItem.Parameter["PinMode"] = "Unknown";
                     nodeItem.Parameter["Controller"] = Guid.Empty;
@@ -403,10 +402,10 @@ namespace BelmeVo.PlugIns
                 {
                     if (0 != (CpuId.pSDK.GetDeviceClass(i) & 32L))
                     {
-                        string cpu_name = CpuId.pSDK.GetDeviceName(i);
-                        if (cpu_name != null && (cpu_name.Contains("Radeon") || cpu_name.Contains("AMD") || cpu_name.Contains("ATI")))
+                        string device_name = CpuId.pSDK.GetDeviceName(i);
+                        if (device_name != null && (device_name.Contains("Radeon") || device_name.Contains("AMD") || device_name.Contains("ATI")))
                         {
-                            gpu_names.Add(cpu_name);
+                            gpu_names.Add(device_name);
                         }
                     }
                 }

@@ -27,8 +27,8 @@ namespace BelmeVo.PlugIns
         /// </summary>
         double volts12 = 12;
 
-        public PmbusNode(BackendPlugIn root, Device bridge, Device node, SimpleIO io, int channels)
-            : base(root, bridge, node, io, channels)
+        public PmbusNode(BackendPlugIn root, Device bridge, Device node, SimpleIO io, int channel)
+            : base(root, bridge, node, io, channel)
         {
         }
 
@@ -694,7 +694,7 @@ namespace BelmeVo.PlugIns
                     node.Name = StringRead(0x9a, 7);
                     device_type = ax_psus[node.Name];
                 }
-                catch (KeyNotFoundException ke)
+                catch (KeyNotFoundException)
                 {
                     // Unknown models are removed and the node reports no update.
                     Device.Remove(node);

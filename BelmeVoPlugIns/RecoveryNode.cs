@@ -16,7 +16,7 @@ namespace BelmeVo.PlugIns
 		private int step;
 		private int totalSteps;
 
-		public RecoveryNode (BackendPlugIn root, Device m1, Device m2, SimpleIO io, int channel) : base(root, m1, m2, io, channel) {
+		public RecoveryNode (BackendPlugIn root, Device bridge, Device node, SimpleIO io, int channel) : base(root, bridge, node, io, channel) {
 		}
 
 		public override bool Update(Device node, bool frontEndUpdate) {

@@ -7,27 +7,27 @@ namespace BelmeVo.PlugIns
     public class Robbins : BackendPlugIn
     {
         private readonly Random rnd = new Random();
-        private bool currentUpdate(Device arg1, bool arg2)
+        private bool currentUpdate(Device device, bool frontEndUpdate)
         {
             // The initial read of Value is overwritten by the out parameter before use; on a
             // failed call the stored Value is left unchanged.
-            double tempValue = (double)arg1.Value;
+            double tempValue = (double)device.Value;
             // Only a successful native read replaces the sensor value; false tells the host
             // nothing new was read.
             if (Pinvoke.get_current(out tempValue) == true)
             {
-                arg1.Value = (TextObject)tempValue;
+                device.Value = tempValue;
                 return true;
             }
 
             return false;
         }
-        private bool fanUpdate(Device arg1, bool arg2)
+        private bool fanUpdate(Device device, bool frontEndUpdate)
         {
-            double tempValue = (double)arg1.Value;
+            double tempValue = (double)device.Value;
             if (Pinvoke.get_rpm(out tempValue) == true)
             {
-                arg1.Value = (TextObject)tempValue;
+                device.Value = tempValue;
                 return true;
             }
 
@@ -53,21 +53,21 @@ namespace BelmeVo.PlugIns
         {
             if (Pinvoke.check_for_new_hardware() != 0)
             {
-                Device hydro = Device.GetBridge("RM USB Integrated Bridge", 0);
-                if (hydro.IsNew)
+                Device bridge = Device.GetBridge("RM USB Integrated Bridge", 0);
+                if (bridge.IsNew)
                 {
                     string version = Pinvoke.get_version();
-                    hydro.Version = version;
-                    hydro.AddCallback(this);
+                    bridge.Version = version;
+                    bridge.AddCallback(this);
 
-                    Device psu = hydro.CreateNode("RM PSU", 0, DeviceGroup.Robbins);
+                    Device psu = bridge.CreateNode("RM PSU", 0, DeviceGroup.Robbins);
                     psu.Version = version;
                     psu.Group = DeviceGroup.PSU;
                     psu.AddCallback(this, nodeUpdate);
 
                     // The current sensor is wired up only if creation succeeded; the fan sensor
                     // below is used without that check.
-                    Device psuCurr = psu.CreateDevice("RM PSU 12V Current", 0, DeviceType.Power, (ParameterList)null);
+                    Device psuCurr = psu.CreateDevice("RM PSU 12V Current", 0, DeviceType.Power, null);
                     if (psuCurr != null)
                     {
                         psuCurr.Group = DeviceGroup.PSU;

@@ -61,7 +61,7 @@ namespace BelmeVo.PlugIns
             Hid            = hid;
             // Product 0x0C04 uses the new packet format.
             NewProtocol    = hid.Pid == 0x0C04;
-            ReportLength   = (int)hid.Size;
+            ReportLength   = hid.Size;
         }
 
         public bool IsConnected
@@ -81,7 +81,7 @@ namespace BelmeVo.PlugIns
                 unmanagedReturns[i].Length = 0;
                 // Each slot starts with a nonzero status, so a slot the native parser does not
                 // fill fails the status check in ReadWrite.
-                unmanagedReturns[i].Status = (int) i + 16;
+                unmanagedReturns[i].Status = i + 16;
             }
 
             // Converts raw return buffer to return structures
@@ -150,7 +150,7 @@ namespace BelmeVo.PlugIns
                 {
                     // Error 0x102 is reported as a timeout. All exceptions are swallowed here, so
                     // callers see any failure only as a null report.
-                    if (Error == 0x102)
+                    if (Error == Hid.ERROR_TIMEOUT)
                         throw new Exception("USB Timeout");
                     else
                         throw new Exception("Win32 Error " + Error);
@@ -290,8 +290,7 @@ namespace BelmeVo.PlugIns
             report[0] = 0x09;
             Buffer.BlockCopy(data, 0, report, 1, data.Length);
             Checksum.AddChecksum(ref report);
-            var inreport = RawReadWrite(report, ref Error);
-            return inreport;
+            return RawReadWrite(report, ref Error);
         }
 
 
