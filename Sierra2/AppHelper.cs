@@ -10,7 +10,6 @@ namespace Sierra2
         /// </summary>
         internal static bool getPrevInstance(string currPrsName)
         {
-            Process[] processes = Process.GetProcesses();
             Process[] processCollection = Process.GetProcessesByName(currPrsName);
 
             // if more than one process with same name return true

@@ -317,12 +317,11 @@ namespace Sierra2
 			if(SharedUIMain.Inst.CommonVM.CurrentProfile == null)
 			{
                 var manager = new ResourceManager("Sierra2.Resources.Misc.Misc", Assembly.GetEntryAssembly());
-                var manager1 = new ResourceManager("Sierra2.Resources.Misc.Misc", Assembly.GetEntryAssembly());
                 var culture         = SelectedCulture.ReadReg();
 				strProfileSaveMsg   = manager.GetString("strProfileSaveMsg", culture);
-                strOK               = manager1.GetString("strOK", culture);
-                strCancel           = manager1.GetString("strCancel", culture);
-                strProfileName      = manager1.GetString("strProfileName", culture);
+                strOK               = manager.GetString("strOK", culture);
+                strCancel           = manager.GetString("strCancel", culture);
+                strProfileName      = manager.GetString("strProfileName", culture);
 
                 var profparams = new DialogParameters
 				{
@@ -344,8 +343,7 @@ namespace Sierra2
 		internal void ApplyFontColor(Color color)
 		{
 			// FromRgb drops the incoming alpha, so the brush is always fully opaque.
-			var TempBrush = new SolidColorBrush { Color = Color.FromRgb(color.R, color.G, color.B) };
-			Resources["ForegroundBrush"] = TempBrush;
+			Resources["ForegroundBrush"] = new SolidColorBrush { Color = Color.FromRgb(color.R, color.G, color.B) };
 		}
 		
 		private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -574,8 +572,7 @@ namespace Sierra2
         private void mainGroupsView_Activated(object sender, EventArgs e)
         {
             var pane = sender as RadDocumentPane;
-            string xa = pane.Header.ToString();
-            switch( xa )
+            switch( pane.Header.ToString() )
             {
                 case "System":
                     {
